@@ -1,0 +1,27 @@
+using priledor_rdcopy_service.classes;
+using CService.Model.Configuration;
+using CService.ViewModels.Entity;
+using CService.ViewModels.Window;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+namespace CService.UI.WPF.Views.Tabs
+{
+    /// <summary>
+    /// Interaction logic for JournalView.xaml
+    /// </summary>
+    public partial class JournalView : UserControl
+    {
+        /// <summary>
+        /// The handler is attached to Loaded, not Initialized, so it runs each time the view enters
+        /// the visual tree.
+        /// </summary>
+        public JournalView()
+        {
+            InitializeComponent();
+            Loaded += JournalView_Initialized;
+        }
+
+        private void DataGridCell_MouseDoubleClick(object sender, MouseButtonEventArgs e) { }
+    }
+}
