@@ -17,23 +17,23 @@ using CService.Model.Shared;
 using CService.Model.Converters;
 using CService.UI.WPF;
 using CService.ViewModels;
-using PriledorTools.Model;
-using DaoSetup.Model.Shared;
-using DaoSetup.Model.Shared.DaoToolsWrappers;
-using DaoSetup.Model.Shared.Enums;
-using DaoSetup.Model.Shared.Helpers;
-using DaoSetup.Model.Shared.Ini.Base;
-using DaoSetup.Model.Shared.UIInteraction;
-using DaoSetup.Model.Shared.UIInteraction.Interfaces;
-using DaoSetup.Model.Shared.UIInteraction.ForAuto;
-using Dao.ComTlsClient;
-using Dao.Localization;
-using Dao.UI.Common;
-using Dao.UI.Common.Abstractions;
-using Dao.UI.Wpf;
-using DaoSetup.Impl;
-using DaoSetup.Model.Shared.Ini;
-using DaoTools.UI.Wpf;
+using RalvenorTools.Model;
+using RalvenorSetup.Model.Shared;
+using RalvenorSetup.Model.Shared.RalvenorToolsWrappers;
+using RalvenorSetup.Model.Shared.Enums;
+using RalvenorSetup.Model.Shared.Helpers;
+using RalvenorSetup.Model.Shared.Ini.Base;
+using RalvenorSetup.Model.Shared.UIInteraction;
+using RalvenorSetup.Model.Shared.UIInteraction.Interfaces;
+using RalvenorSetup.Model.Shared.UIInteraction.ForAuto;
+using Ralvenor.ComTlsClient;
+using Ralvenor.Localization;
+using Ralvenor.UI.Common;
+using Ralvenor.UI.Common.Abstractions;
+using Ralvenor.UI.Wpf;
+using RalvenorSetup.Impl;
+using RalvenorSetup.Model.Shared.Ini;
+using RalvenorTools.UI.Wpf;
 using Distrib.Model.Common.Win;
 using Microsoft.Extensions.Configuration;
 using NLog;
@@ -48,7 +48,7 @@ internal class Program
         var mut = new Mutex(false, "CService.exe ApplicationSingleMode PRILEDOR");
         if (!mut.WaitOne(TimeSpan.FromSeconds(1), false))
             return;
-        PriledorToolsWrapper? priledorToolsWrapper = null;
+        RalvenorToolsWrapper? priledorToolsWrapper = null;
         try
         {
             var logger = LogManager.Setup().LoadConfigurationFromFile().GetCurrentClassLogger();
@@ -59,13 +59,13 @@ internal class Program
             Assembly.Load("CService.ViewModels"),
                 Assembly.Load("CService"),
                 Assembly.Load("CService.Model"),
-                Assembly.Load(CommonInfo.VendorAssemblyNames.Dao_UI_Wpf),
-                Assembly.Load(CommonInfo.VendorAssemblyNames.Dao_Exceptions),
-                Assembly.Load(CommonInfo.VendorAssemblyNames.Dao_ComTlsClient)
+                Assembly.Load(CommonInfo.VendorAssemblyNames.Ralvenor_UI_Wpf),
+                Assembly.Load(CommonInfo.VendorAssemblyNames.Ralvenor_Exceptions),
+                Assembly.Load(CommonInfo.VendorAssemblyNames.Ralvenor_ComTlsClient)
                 );
-            Localizer.Instance.TryAddAssembly(CommonInfo.VendorAssemblyNames.DaoTools_ViewModel, new List<KeyValuePair<string, string>>
+            Localizer.Instance.TryAddAssembly(CommonInfo.VendorAssemblyNames.RalvenorTools_ViewModel, new List<KeyValuePair<string, string>>
             {
-                new(CommonInfo.VendorAssemblyNames.DaoTools_ViewModel, CommonInfo.VendorAssemblyNames.DaoTools_UI_Wpf)
+                new(CommonInfo.VendorAssemblyNames.RalvenorTools_ViewModel, CommonInfo.VendorAssemblyNames.RalvenorTools_UI_Wpf)
             });
 
             var config = new ConfigurationBuilder()
@@ -92,7 +92,7 @@ internal class Program
                     using (var changeDetector = new DatabaseChangeDetector(CServiceCommonInfo.DatabaseDataSource))
                     using (new ReconnectHandler(serviceLockManager, changeDetector, statusMonitor))
                     {
-                        new DaoSetup.Installers.ServiceInstaller(
+                        new RalvenorSetup.Installers.ServiceInstaller(
                             IOHelperShared.GetCurrentDirectory(),
                             setupIni.ServiceName, setupIni.ServiceDisplayName,
                             setupIni.ServiceStartupFileNamebyPlatform, setupIni.ServiceStartupParams,
@@ -132,8 +132,8 @@ internal class Program
                         .CreateShortcuts(IOHelperShared.GetCurrentDirectory(), IOHelperShared.GetCurrentDirectory(), false, true,
                             string.Empty, new string[] { "PRILEDOR".ToLower() + "servc.exe", "PRILEDOR".ToLower() + "servc64.exe" });
 
-                        var isStartupExists = DaoSetup.Model.Shared.Helpers.RegistryHelper.CheckStartup("Альфа-Сервис");
-                        var isStartupLmExists = DaoSetup.Model.Shared.Helpers.RegistryHelper.CheckStartupLM("Альфа-Сервис");
+                        var isStartupExists = RalvenorSetup.Model.Shared.Helpers.RegistryHelper.CheckStartup("Альфа-Сервис");
+                        var isStartupLmExists = RalvenorSetup.Model.Shared.Helpers.RegistryHelper.CheckStartupLM("Альфа-Сервис");
                         logger.Info("Startup exists");
                         // Autostart is rewritten only if an entry already existed for the user or
                         // the machine. A machine-wide entry is removed and replaced by a per-user
@@ -142,14 +142,14 @@ internal class Program
                         {
                             if (isStartupLmExists)
                             {
-                                DaoSetup.Model.Shared.Helpers.RegistryHelper.RemoveStartupLM("Альфа-Сервис");
+                                RalvenorSetup.Model.Shared.Helpers.RegistryHelper.RemoveStartupLM("Альфа-Сервис");
                             }
 
                             logger.Info("Adding startup...");
                             // For example, a main file named app.exe becomes app.Startup.exe in
                             // the current directory.
                             var startupFileName = Path.ChangeExtension(Path.Combine(IOHelperShared.GetCurrentDirectory(), setupIni.MainFileByPlatform), ".Startup.exe");
-                            var addStartupResult = DaoSetup.Model.Shared.Helpers.RegistryHelper.AddStartup("Альфа-Сервис", $"\"{startupFileName}\" /HIDE");
+                            var addStartupResult = RalvenorSetup.Model.Shared.Helpers.RegistryHelper.AddStartup("Альфа-Сервис", $"\"{startupFileName}\" /HIDE");
                             logger.Info($"Adding startup result: {addStartupResult}");
                         }
                     }
@@ -161,17 +161,17 @@ internal class Program
             // /INIT stops here after the settings and schedule have been loaded and converted, so
             // it shows no UI and starts no service.
             if (args.Length != 0 && string.Equals(args[0], "/INIT", StringComparison.OrdinalIgnoreCase)) return;
-            priledorToolsWrapper = new PriledorToolsWrapper(new WpfWindowManager());
+            priledorToolsWrapper = new RalvenorToolsWrapper(new WpfWindowManager());
             priledorToolsWrapper.ToolsStartup();
             priledorToolsWrapper.AuditProgramStart();
             LanguageSelectorHelper.SelectLanguage();
             // From here on the splash progress values only increase (10, then 20) as startup
             // proceeds.
-            priledorToolsWrapper.SplashShowAsync(CommonInfo.DaoCServiceDisplayNameByLang, 5000);
+            priledorToolsWrapper.SplashShowAsync(CommonInfo.RalvenorCServiceDisplayNameByLang, 5000);
             var uiInteraction = new UIInteractionClass(new ProgressInteractionAuto(), new UserQuestionsHandlerWpf());
             var service = new MessageBoxService(uiInteraction) as IMessageBox;
             var windowManager = new WindowManagerCServiceWpf(service, priledorToolsWrapper);
-            var fakeWindowManagerDaoTools = new FakeWindowManagerDaoTools();
+            var fakeWindowManagerDaoTools = new FakeWindowManagerRalvenorTools();
             priledorToolsWrapper.SplashProgressSync(10);
             using var serviceStatusMonitor = new ServiceStatusMonitor(settings.ServiceStatusCheckIntervalInSeconds);
             var logJournalContainer = new LogJournalContainerDb(true);

@@ -1,13 +1,12 @@
 using RalvenorSetup.Model.Shared.LogJournals.Containers;
 using CService.Model.ServiceMonitor;
-using CService.ViewModels.Common;
 using CService.ViewModels.Enums;
 using CService.ViewModels.Tabs;
 using Ralvenor.UI.Common.Abstractions;
 using Ralvenor.UI.Common.Commands;
 using Ralvenor.UI.Common.ViewModels;
 using System.Windows.Input;
-using static CService.Model.Shared.CommonInfo;
+using static CService.Model.Shared.CServiceCommonInfo;
 using static RalvenorSetup.Model.Shared.CommonInfo;
 using System.Net.NetworkInformation;
 using Ralvenor.Model.Shared.Enums;

@@ -1,7 +1,5 @@
-using priledor.com.br.service.lib.extensions;
-using CService.Model.Configuration;
 using CService.ViewModels.Window;
-using Dao.UI.Wpf;
+using Ralvenor.UI.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;

@@ -1,6 +1,6 @@
 using CService.ViewModels.Window;
-using Dao.UI.Common.ViewModels;
-using Dao.UI.Wpf;
+using Ralvenor.UI.Common.ViewModels;
+using Ralvenor.UI.Wpf;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;

@@ -1,11 +1,11 @@
 using CService.Model.Shared;
-using Dao.UI.Common.ViewModels;
-using DaoSetup.Model.Shared.UIInteraction.MessagesHandler;
+using Ralvenor.UI.Common.ViewModels;
+using RalvenorSetup.Model.Shared.UIInteraction.MessagesHandler;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using static CService.Model.Shared.Enums;
+using CService.Model.Shared.Enums;
 
 namespace CService.ViewModels.Entity
 {
@@ -129,7 +129,7 @@ namespace CService.ViewModels.Entity
         {
             // Only error and warning messages are recorded; both go into the error list and count
             // as errors for the icons and tooltips.
-            if (messageType.ResultMessageType == ResultMessageType.ErrorMessage || messageType.ResultMessageType == ResultMessageType.Warning)
+            if (messageType.ResultMessageType == ResultMessageType.Error || messageType.ResultMessageType == ResultMessageType.Warning)
             {
                 AddError(messageType.Message, isForDownload);
 

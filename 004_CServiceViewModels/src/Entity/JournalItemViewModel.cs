@@ -1,7 +1,7 @@
-using Dao.UI.Common.ViewModels;
-using DaoSetup.Model.Shared.LogJournals;
+using Ralvenor.UI.Common.ViewModels;
+using RalvenorSetup.Model.Shared.LogJournals;
 using CService.Model.Shared;
-using static CService.Model.Shared.Enums;
+using CService.Model.Shared.Enums;
 using System;
 using System.Linq;
 using static CService.ViewModels.Entity.ProgramItemViewModel;

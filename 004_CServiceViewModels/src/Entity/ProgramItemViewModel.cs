@@ -1,5 +1,5 @@
-using Dao.UI.Common.Commands;
-using Dao.UI.Common.ViewModels;
+using Ralvenor.UI.Common.Commands;
+using Ralvenor.UI.Common.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -7,11 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DaoSetup.Model.Shared.Helpers;
-using DaoSetup.Model.Shared.VersionsStuff;
+using RalvenorSetup.Model.Shared.Helpers;
+using RalvenorSetup.Model.Shared.VersionsStuff;
 using CService.Model.Shared;
-using static CService.Model.Shared.Enums;
-using DaoSetup.Model.Shared.UIInteraction;
+using CService.Model.Shared.Enums;
+using RalvenorSetup.Model.Shared.UIInteraction;
 
 namespace CService.ViewModels.Entity
 {
@@ -348,7 +348,7 @@ namespace CService.ViewModels.Entity
 
         public Boolean IsRail
         {
-            get => _programItem.IsRail;
+            get => _programItem.IsPRILEDORRail;
         }
 
         public Boolean IsPRILEDORRail

@@ -8,7 +8,6 @@ using Ralvenor.UI.Common.ViewModels;
 using RalvenorSetup.Model.Shared;
 using RalvenorSetup.Model.Shared.Helpers;
 using RalvenorSetup.Model.Shared.Ini.AutoRenew;
-using RalvenorSetup.Model.Shared.Localization;
 using RalvenorSetup.Model.Shared.MessageBox;
 using RalvenorSetup.Model.Shared.UIInteraction;
 using System;

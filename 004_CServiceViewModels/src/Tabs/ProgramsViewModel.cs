@@ -8,35 +8,34 @@ using System.Runtime.InteropServices.JavaScript;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using System.Timers;
-using Priledor.Exceptions;
+using Ralvenor.Exceptions;
 using CService.Model;
 using CService.Model.DAL;
 using CService.Model.Rates;
 using CService.Model.Shared;
 using CService.Model.Shared.Schedule;
 using CService.ViewModels.Entity;
-using Dao.Model.Shared.Enums;
-using Dao.UI.Common.Abstractions;
-using Dao.UI.Common.Commands;
-using Dao.UI.Common.ViewModels;
-using DaoSetup.Model.Shared;
-using DaoSetup.Model.Shared.Enums;
-using DaoSetup.Model.Shared.Ini;
-using DaoSetup.Model.Shared.Ini.AutoRenew;
-using DaoSetup.Model.Shared.LogJournals.Containers;
-using DaoSetup.Model.Shared.MessageBox;
-using DaoSetup.Model.Shared.SfxBuilder;
-using DaoSetup.Model.Shared.UIInteraction;
-using DaoSetup.Model.Shared.UIInteraction.ForAuto;
-using DaoSetup.Model.Shared.UIInteraction.Interfaces;
-using DaoSetup.Model.Shared.UIInteraction.MessagesHandler;
-using DaoTools.Model.Setup.Starters;
-using DaoTools.Model.Shared;
-using DaoTools.Model.Shared.Enums;
-using DaoTools.Model.Shared.ProgramInfo;
-using DaoTools.Model.Shared.Setup;
+using Ralvenor.Model.Shared.Enums;
+using Ralvenor.UI.Common.Abstractions;
+using Ralvenor.UI.Common.Commands;
+using Ralvenor.UI.Common.ViewModels;
+using RalvenorSetup.Model.Shared;
+using RalvenorSetup.Model.Shared.Enums;
+using RalvenorSetup.Model.Shared.Ini;
+using RalvenorSetup.Model.Shared.Ini.AutoRenew;
+using RalvenorSetup.Model.Shared.LogJournals.Containers;
+using RalvenorSetup.Model.Shared.MessageBox;
+using RalvenorSetup.Model.Shared.UIInteraction;
+using RalvenorSetup.Model.Shared.UIInteraction.ForAuto;
+using RalvenorSetup.Model.Shared.UIInteraction.Interfaces;
+using RalvenorSetup.Model.Shared.UIInteraction.MessagesHandler;
+using RalvenorTools.Model.Setup.Starters;
+using RalvenorTools.Model.Shared;
+using RalvenorTools.Model.Shared.Enums;
+using RalvenorTools.Model.Shared.ProgramInfo;
+using RalvenorTools.Model.Shared.Setup;
 using NLog;
-using Dao.ComTlsClient;
+using Ralvenor.ComTlsClient;
 
 
 namespace CService.ViewModels.Tabs
@@ -103,7 +102,7 @@ namespace CService.ViewModels.Tabs
         #region Регистрация
         public bool IsRegistered
         {
-	        get => _comTlsClient.GetMode() == RegisterModeEnum.Normal;
+	        get => _comTlsClient.GetMode() == 1;
 		}
 
 		private void _comTlsClient_OnRegistCheck()
@@ -380,7 +379,7 @@ namespace CService.ViewModels.Tabs
 					OSRouteModeExtension.Current,
 					-1,
 					_settings.BackupFilesBeforeRenew,
-					DaoSetupSelector.GetDirectory(),
+					RalvenorSetupSelector.GetDirectory(),
 					_settings.ClosePrograms);
 
 				// The starter runs synchronously, because RunAction is a synchronous callback run
@@ -412,7 +411,7 @@ namespace CService.ViewModels.Tabs
 					OSRouteModeExtension.Current,
 					-1,
 					false,
-					DaoSetupSelector.GetDirectory(),
+					RalvenorSetupSelector.GetDirectory(),
 					_settings.ClosePrograms);
 
 				renewStarter.Start().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -452,7 +451,7 @@ namespace CService.ViewModels.Tabs
 					OSRouteModeExtension.Current,
 					-1,
 					false,
-					DaoSetupSelector.GetDirectory(),
+					RalvenorSetupSelector.GetDirectory(),
 					_settings.ClosePrograms);
 
 				renewStarter.Start().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -661,7 +660,7 @@ namespace CService.ViewModels.Tabs
 			// Errors that are only user cancellations count as success and clear CheckErrors. If
 			// any other error exists, every error, cancellations included, is recorded and
 			// reported.
-			if (checkStarter.CheckVerErrors.Where(m => m.GetType() != typeof(DaoSetup.CheckVersion.ErrorResults.CheckVerErrorUserCancelled)).Any())
+			if (checkStarter.CheckVerErrors.Where(m => m.GetType() != typeof(RalvenorSetup.CheckVersion.ErrorResults.CheckVerErrorUserCancelled)).Any())
 			{
 				programItem.CheckErrors = checkStarter.CheckVerErrors.Select(m=>m.GetMessage())
 						.ToList();
@@ -1149,7 +1148,7 @@ namespace CService.ViewModels.Tabs
 
 		        if (fileExists)
 		        {
-			        DaoSetup.Model.Shared.Helpers.CmdHelper.RunCmd(fileName);
+			        RalvenorSetup.Model.Shared.Helpers.CmdHelper.RunCmd(fileName);
 		        }
 		        else
 		        {

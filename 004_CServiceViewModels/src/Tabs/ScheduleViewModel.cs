@@ -22,14 +22,9 @@ using RalvenorSetup.Model.Shared.UIInteraction.MessagesHandler;
 using Ralvenor.Model.Shared;
 using Ralvenor.Model.Shared.Enums;
 using Ralvenor.UI.Common.Abstractions;
-using Ralvenor.UI.Common.Collections.Entity;
-using Ralvenor.UI.Common.Types.Enums;
 using Ralvenor.UI.Common.ViewModels;
-using Ralvenor.UI.Common.ViewModels.Tabs;
 using Ralvenor.UI.Common.Commands;
-using Ralvenor.UI.Common.ViewModels.CPage;
 using Ralvenor.ComTlsClient;
-using Ralvenor.Exceptions.Exceptions;
 
 namespace CService.ViewModels.Tabs
 {
@@ -297,7 +292,7 @@ namespace CService.ViewModels.Tabs
                                 // process installs CService.Service32.exe. The path is quoted
                                 // because the current directory may contain spaces, and "/service"
                                 // is passed as its argument.
-                                WinServiceHelper.InstallAndStart("PriledorService", "СТМ-Сервис", $"{CmdHelper.IncludeQuotes(System.IO.Path.Combine(IOHelperShared.GetCurrentDirectory(), (Environment.Is64BitProcess
+                                WinServiceHelper.InstallAndStart("PriledorService", "QUADEVAN-Сервис", $"{CmdHelper.IncludeQuotes(System.IO.Path.Combine(IOHelperShared.GetCurrentDirectory(), (Environment.Is64BitProcess
                                     ? "CService.Service.exe"
                                     : "CService.Service32.exe")), true)} /service");
                             }

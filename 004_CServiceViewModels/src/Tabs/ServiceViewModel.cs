@@ -81,7 +81,7 @@ public class ServiceViewModel : TabViewModelBase
     public string InstallServiceButtonText => _currentStatus switch
     {
         ServiceStatus.Inactive => ViewModelLocalizer.GetValue("StartService"),
-        ServiceStatus.Active => ViewModelLocalizer.GetValue("StopService"),
+        ServiceStatus.Running => ViewModelLocalizer.GetValue("StopService"),
         _ => ViewModelLocalizer.GetValue("SetupService")
     };
 
@@ -102,11 +102,11 @@ public class ServiceViewModel : TabViewModelBase
     /// there is something allowed to do: stopping an active service, or starting one once
     /// registered.
     /// </summary>
-    public bool IsAdminModeAndActive => IsAdminMode && !IsStartServiceFreezed && (_currentStatus == ServiceStatus.Active || IsRegistered);
+    public bool IsAdminModeAndActive => IsAdminMode && !IsStartServiceFreezed && (_currentStatus == ServiceStatus.Running || IsRegistered);
 
     public RelayCommand InstallServiceCommand => new(m =>
     {
-        if (_currentStatus != ServiceStatus.Active)
+        if (_currentStatus != ServiceStatus.Running)
         {
             if (IsAdminMode)
             {
@@ -126,7 +126,7 @@ public class ServiceViewModel : TabViewModelBase
                     {
                         // The message box is fired without awaiting, so the continuation that
                         // unfreezes the button runs without waiting for the user to close it.
-                        _ = _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ErrServiceStart"), ex.Message), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.OK);
+                        _ = _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ErrServiceStart"), ex.Message), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
                     }
                 })
                 .ContinueWith(_ =>
@@ -142,7 +142,7 @@ public class ServiceViewModel : TabViewModelBase
             {
                 // A non-administrator only gets the warning and returns, so no status check runs
                 // for this path.
-                _ = _messageBoxService.ShowAsync(ViewModelLocalizer.GetValue("WarnAdminRequire"), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Warning)), MessageBoxIcon.Warning, _getMainWinHandle(), MessageBoxButton.OK);
+                _ = _messageBoxService.ShowAsync(ViewModelLocalizer.GetValue("WarnAdminRequire"), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Warning)), MessageBoxIcon.Warning, _getMainWinHandle(), MessageBoxButton.Ok);
                 return;
             }
         }
@@ -155,7 +155,7 @@ public class ServiceViewModel : TabViewModelBase
             }
             catch (Exception ex)
             {
-                _ = _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ErrServiceStop"), ex.Message), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.OK);
+                _ = _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ErrServiceStop"), ex.Message), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
             }
         }
         // Reached after a stop attempt, and after scheduling the install. In the install case this
@@ -196,7 +196,7 @@ public class ServiceViewModel : TabViewModelBase
             }
             else
             {
-                await _messageBoxService.ShowAsync(this, string.Format(ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Errors), nameof(Ralvenor.Localization.Errors.HelpNotFound)), "cservice.chm"), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.OK);
+                await _messageBoxService.ShowAsync(this, string.Format(ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Errors), nameof(Ralvenor.Localization.Errors.HelpNotFound)), "cservice.chm"), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
             }
         }
         catch { }
@@ -240,7 +240,7 @@ public class ServiceViewModel : TabViewModelBase
             return _currentStatus switch
             {
                 ServiceStatus.Inactive => string.Format(ViewModelLocalizer.GetValue("ToolTipStartService"), CommonInfo.RalvenorCServiceDisplayNameByLang),
-                ServiceStatus.Active => string.Format(ViewModelLocalizer.GetValue("ToolTipStopService"), CommonInfo.RalvenorCServiceDisplayNameByLang),
+                ServiceStatus.Running => string.Format(ViewModelLocalizer.GetValue("ToolTipStopService"), CommonInfo.RalvenorCServiceDisplayNameByLang),
                 _ => string.Format(ViewModelLocalizer.GetValue("ToolTipSetupService"), CommonInfo.RalvenorCServiceDisplayNameByLang)
             };
         }

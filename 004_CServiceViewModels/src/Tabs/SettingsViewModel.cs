@@ -72,14 +72,14 @@ public class SettingsViewModel : TabViewModelBase
     public bool AutoStart
     {
         // Autostart is read from the registry on every get and is not stored in Settings.
-        get => RegistryHelper.CheckStartup("QUADEVAN-Сервис");
+        get => RegistryHelper.CheckStartup("Альфа-Сервис");
         set
         {
             if (value)
-                RegistryHelper.AddStartup("QUADEVAN-Сервис",
+                RegistryHelper.AddStartup("Альфа-Сервис",
                     "\"" + Path.ChangeExtension(IOHelperShared.GetCurrentProcessFileName(), ".Startup.exe") + "\" /HIDE");
             else
-                RegistryHelper.RemoveStartup("QUADEVAN-Сервис");
+                RegistryHelper.RemoveStartup("Альфа-Сервис");
 
             RaisePropertyChanged();
         }

@@ -6,6 +6,7 @@ using RalvenorSetup.Model.Shared.UIInteraction;
 using RalvenorSetup.Model.Shared.UIInteraction.ForAuto;
 using RalvenorSetup.Model.Shared.UIInteraction.Interfaces;
 using Ralvenor.Exceptions.RalvenorSetup.Model.Shared;
+using MessagesHandler = RalvenorSetup.Model.Shared.UIInteraction.MessagesHandler;
 using Ralvenor.UI.Common.Abstractions;
 using Ralvenor.UI.Common.Commands;
 using Ralvenor.UI.Common.ViewModels;
@@ -328,7 +329,7 @@ namespace CService.ViewModels.Window
         {
             // The finished step is marked Completed and the index moves past it before the abort
             // check, so the cancel loop below starts at the first step not yet run.
-            _actions[_currentActionIndex++].SetActionStatus(_executionItems[_currentItemIndex], ProgramItemExecutionStatus.Completed);
+            _actions[_currentActionIndex++].SetActionStatus(_executionItems[_currentItemIndex], ProgramItemExecutionStatus.Complete);
 
             if (ResultStatus != (int)Ralvenor.UI.Common.Abstractions.ExecutableViewModeResultStatus.AbortExecution)
             {
@@ -356,7 +357,7 @@ namespace CService.ViewModels.Window
                         if (i > _currentItemIndex || j >= _currentActionIndex)
                         {
                             _executionItems[i].AddError(new UserCancelledException().Message, _actions[j].IsDownload);
-                            _actions[j].SetActionStatus(_executionItems[i], ProgramItemExecutionStatus.Completed);
+                            _actions[j].SetActionStatus(_executionItems[i], ProgramItemExecutionStatus.Complete);
                         }
                     }
                 }

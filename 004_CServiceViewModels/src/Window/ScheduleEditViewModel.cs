@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using CService.Model.Shared;
-using CService.Model.Shared.Ini;
 using CService.Model.Shared.Schedule;
 using CService.ViewModels.Entity;
 using CService.Model.Shared.Enums;
@@ -9,8 +8,7 @@ using NLog;
 using System.Collections.Generic;
 using System;
 using System.Windows;
-using CService.Model.Shared.Journal;
-using Priledor.Localization;
+using Ralvenor.Localization;
 using Ralvenor.Model.Shared.Enums;
 using RalvenorSetup.Model.Shared.MessageBox;
 using RalvenorSetup.Model.Shared.Helpers;

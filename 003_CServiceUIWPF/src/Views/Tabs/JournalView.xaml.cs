@@ -1,5 +1,3 @@
-using priledor_rdcopy_service.classes;
-using CService.Model.Configuration;
 using CService.ViewModels.Entity;
 using CService.ViewModels.Window;
 using System.Windows;

@@ -1,4 +1,3 @@
-using CService.Model.Log;
 using CService.ViewModels.Window;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,7 +1,3 @@
-using priledor.com.br.service.lib.extensions;
-using CService.Model.Configuration;
-using CService.Model.Log;
-using CService.UI.Common;
 using CService.ViewModels.Entity;
 using CService.ViewModels.Window;
 using System.CodeDom.Compiler;
