@@ -105,7 +105,7 @@ namespace CService.ViewModels.Window
         }
 
 
-        public RelayCommand OnClickOkCommand => new RelayCommand(_ => ValidateAndClose(true, out _));
+        public RelayCommand OnClickOkCommand => new RelayCommand(_ => ValidateAndClose(true, out var _));
 
 
         public RelayCommand OnClickCancelCommand => new RelayCommand(_ =>

@@ -20,6 +20,12 @@ namespace CService.UI.WPF.Views.Tabs
             Loaded += JournalView_Initialized;
         }
 
+        /// <summary>
+        /// Wired to Initialized in the XAML and to Loaded above, so it fits both handler types.
+        /// Nothing has to be prepared: the view model loads and refreshes the entries itself.
+        /// </summary>
+        private void JournalView_Initialized(object sender, EventArgs e) { }
+
         private void DataGridCell_MouseDoubleClick(object sender, MouseButtonEventArgs e) { }
     }
 }
