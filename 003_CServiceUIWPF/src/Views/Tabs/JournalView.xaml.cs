@@ -21,10 +21,9 @@ namespace CService.UI.WPF.Views.Tabs
         }
 
         /// <summary>
-        /// Wired to Initialized in the XAML and to Loaded above, so it fits both handler types.
-        /// Nothing has to be prepared: the view model loads and refreshes the entries itself.
+        /// Nothing has to be prepared on load: the view model reads and refreshes the entries itself.
         /// </summary>
-        private void JournalView_Initialized(object sender, EventArgs e) { }
+        private void JournalView_Initialized(object sender, RoutedEventArgs e) { }
 
         private void DataGridCell_MouseDoubleClick(object sender, MouseButtonEventArgs e) { }
     }

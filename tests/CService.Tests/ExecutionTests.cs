@@ -1,0 +1,60 @@
+using CService.Model.LogJournal;
+using CService.Model.Shared.Enums;
+using CService.ViewModels.Entity;
+using Ralvenor.UI.Common.Abstractions;
+
+namespace CService.Tests;
+
+/// <summary>The execution window's work, run through the Programs tab's download-and-renew (two steps a program).</summary>
+public class ExecutionTests
+{
+    private static TestApp App(Action<UpdateSource> more = null) => new(source =>
+    {
+        foreach (var id in new[] { "P1", "P2" })
+        {
+            source.Publish(id, "2.0");
+            source.Install(id, "1.0");
+        }
+        more?.Invoke(source);
+    });
+
+    private static string Versions(TestApp app) => string.Join(",", app.Programs.ProgramItems.Select(m => m.InstalledVersion));
+
+    [Fact]
+    public async Task ErrorOnOneProgramIsReportedTheOtherFinishesJournalSavedAndRunRecorded()
+    {
+        using var app = App(source => Directory.Delete(Path.Combine(source.Source, "P2", "2.0"), true));
+
+        await app.Programs.RenewAsync([app.Program("P1"), app.Program("P2")]);
+
+        var execution = app.Windows.Executions.Single();
+        Assert.Equal(ExecutableViewModeResultStatus.Error, (ExecutableViewModeResultStatus)execution.ResultStatus);
+        Assert.Equal((ProgramItemExecutionStatus.Complete, 0), (execution.ExecutionItems[0].RenewStatus, execution.ExecutionItems[0].Errors.Count));
+        Assert.Equal(2, execution.ExecutionItems[1].Errors.Count(m => m.StartsWith("P2: files of version 2.0 not found in ")));
+        Assert.Equal("2.0,1.0", Versions(app));
+        Assert.Equal(["P1 Info ActionDownload", "P1 Info ActionRenew", "P2 Error ActionDownload", "P2 Error ActionRenew"],
+            new LogJournalContainerDb(false).Read(null, null).Select(m => $"{m.ProgramId} {m.Status} {m.Comment}"));
+        Assert.Equal("Completed|P1,P2", app.Folder.Scalar(
+            "select r.status || '|' || r.programids from run r join schedule s on s.id = r.scheduleid where s.issystem = 1"));
+    }
+
+    [Fact]
+    public async Task CancelEndsTheRemainingStepsCancelled()
+    {
+        using var app = App();
+        app.Windows.OnExecution = execution => execution.ExecutionItems[0].PropertyChanged += (_, e) =>
+        {
+            // The user cancels as the first download starts.
+            if (e.PropertyName == nameof(ExecutionProgramItemViewModel.DownloadStatus) && execution.ExecutionItems[0].DownloadStatus == ProgramItemExecutionStatus.Run)
+                execution.OnClickCancelCommand.Execute(null);
+        };
+
+        await app.Programs.RenewAsync([app.Program("P1"), app.Program("P2")]);
+
+        var execution = app.Windows.Executions.Single();
+        Assert.Equal(ExecutableViewModeResultStatus.AbortExecution, (ExecutableViewModeResultStatus)execution.ResultStatus);
+        Assert.All(execution.ExecutionItems, m => Assert.Equal(["Cancelled by user.", "Cancelled by user."], m.Errors));
+        Assert.Equal("1.0,1.0", Versions(app));
+        Assert.False(Directory.Exists(app.TestPath("renew")));
+    }
+}
