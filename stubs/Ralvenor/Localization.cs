@@ -37,8 +37,6 @@ namespace Ralvenor.Localization
         public IEnumerable<LocalizationLanguageInfo> Languages { get; } =
             Enum.GetValues<LocalizationLanguage>().Select(l => new LocalizationLanguageInfo(l)).ToArray();
 
-        public IReadOnlyList<Assembly> Assemblies => _assemblies;
-
         public void AddAssemblies(params Assembly[] assemblies) => _assemblies.AddRange(assemblies.Where(a => !_assemblies.Contains(a)));
 
         public bool TryAddAssembly(string assemblyName, List<KeyValuePair<string, string>> redirects)
