@@ -27,11 +27,12 @@ public class ServiceStartTests
 
         await service.Start();
         Assert.Equal("Stopped|Cancelled by service.", folder.Scalar($"select status || '|' || comment from run where id = {stale.Id}"));
-        Assert.True(TestFolder.WaitFor(() => (long)folder.Scalar("select count(*) from run where status = 'Failed'") == 1));
+        var journal = new LogJournalContainerDb(false);
+        Assert.True(TestFolder.WaitFor(() => journal.Read(null, null).Any()));
         await service.Stop();
 
-        Assert.Equal("Y|Not registered", folder.Scalar($"select isserviceyn || '|' || comment from run where id <> {stale.Id}"));
-        var row = new LogJournalContainerDb(false).Read(null, null).Single();
+        Assert.Equal("Failed|Y|Not registered", folder.Scalar($"select status || '|' || isserviceyn || '|' || comment from run where id <> {stale.Id}"));
+        var row = journal.Read(null, null).Single();
         Assert.Equal(("svc", "Not registered"), (row.Tag, row.Message));
         Assert.False(stopRequested);
     }
