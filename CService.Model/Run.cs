@@ -34,9 +34,10 @@ public class Run
         else command.ExecuteNonQuery();
     }
 
-    /// <summary>Sets the final status, comment and end date and writes; a later call overrides an earlier one.</summary>
+    /// <summary>Sets the final status, comment and end date and writes; a run that has ended stays ended.</summary>
     public void End(RunStatusEnum status, string comment = "")
     {
+        if (_endDate is not null) return;
         Status = status;
         Comment = comment;
         _endDate = DateTime.Now;

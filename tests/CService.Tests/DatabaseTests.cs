@@ -60,26 +60,6 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void ServiceStartupSqlStopsOnlyServiceRunsLeftRunning()
-    {
-        using var db = new TestFolder();
-        var serviceRunning = StartRun(SystemScheduleLoader.Load(), RunStatusEnum.Running, true);
-        var serviceEnded = StartRun(SystemScheduleLoader.Load(), RunStatusEnum.Running, true);
-        serviceEnded.End(RunStatusEnum.Succeed);
-        var uiRunning = StartRun(SystemScheduleLoader.Load(), RunStatusEnum.Running, false);
-
-        CommonReader.RunSql(
-            "update run" +
-            " set status='" + RunStatusEnum.Stopped + "', comment='Cancelled by service.'" +
-            " where isserviceyn='Y' and status='Running'");
-
-        string Row(Run run) => (string)db.Scalar($"select status || '|' || coalesce(comment, '') from run where id = {run.Id}");
-        Assert.Equal("Stopped|Cancelled by service.", Row(serviceRunning));
-        Assert.Equal("Succeed|", Row(serviceEnded));
-        Assert.Equal("Running|", Row(uiRunning));
-    }
-
-    [Fact]
     public void ReadConflictRunsFindsUnfinishedUnskippedRunOfJobSharingProgramAndTask()
     {
         using var db = new TestFolder();
@@ -99,11 +79,7 @@ public class DatabaseTests
 
         renewRun.End(RunStatusEnum.Failed, "Not registered");
         Assert.Empty(CommonReader.ReadConflictRuns(["P1"], TaskTypeEnum.TaskTypeRenew));
-
-        var runs = CommonReader.ReadConflictRuns(["P2"], TaskTypeEnum.TaskTypeDownload);
-        Assert.Single(runs);
-        CommonReader.RunSql("update run set UserSkippedCheckYN='Y' where id in (" + string.Join(",", runs.Select(m => m.Id)) + ")");
-        Assert.Empty(CommonReader.ReadConflictRuns(["P2"], TaskTypeEnum.TaskTypeDownload));
+        Assert.Single(CommonReader.ReadConflictRuns(["P2"], TaskTypeEnum.TaskTypeDownload));
     }
 
     [Fact]

@@ -141,15 +141,20 @@ public class ProgramsTabTests
     {
         using var app = new TestApp(source =>
         {
-            Directory.CreateDirectory(Path.Combine(source.Source, "rates", "val"));
-            File.WriteAllText(Path.Combine(source.Source, "rates", "val", "usd.txt"), "90");
+            foreach (var kind in new[] { "val", "crs" })
+            {
+                Directory.CreateDirectory(Path.Combine(source.Source, "rates", kind));
+                File.WriteAllText(Path.Combine(source.Source, "rates", kind, "usd.txt"), "90");
+            }
         });
-        (app.Settings.SettingsRates.DoSaveVal, app.Settings.SettingsRates.RatesValDirectory) = (true, app.TestPath("val"));
+        var rates = app.Settings.SettingsRates;
+        (rates.DoSaveVal, rates.DoSaveCRS, rates.RatesValDirectory, rates.RatesCRSDirectory) = (true, false, app.TestPath("val"), app.TestPath("crs"));
 
         app.Programs.RefreshRatesCommand.Execute(null);
 
         Assert.True(TestFolder.WaitFor(() => app.Windows.Executions.SingleOrDefault()?.IsWorkerCompleted == true));
         Assert.Equal("90", File.ReadAllText(app.TestPath("val", "usd.txt")));
+        Assert.False(Directory.Exists(app.TestPath("crs")));
     }
 
     [Fact]
@@ -184,6 +189,22 @@ public class ProgramsTabTests
 
         Assert.Equal(("2.0", "Y"), (p1.InstalledVersion, app.Folder.Scalar($"select UserSkippedCheckYN from run where id = {run.Id}")));
         Assert.Equal(["Warning|ConflictWarning|Yes,No", "Warning|ConflictWarning|Yes,No"], app.Questions.Asked);
+    }
+
+    [Fact]
+    public async Task RunSetupDeclinedAtTheConflictWarningEndsSilently()
+    {
+        using var app = App();
+        var job = TestFolder.NewItem("Night service", "P1");
+        app.ScheduleList.AddSafe(job);
+        new Run { ScheduleItem = job, StartDate = DateTime.Now, Status = RunStatusEnum.Running }.Write();
+        File.WriteAllText(app.TestPath("install", "P1", "setup.exe"), "");
+        Select(app, "P1");
+        app.Questions.Answers.Enqueue(MessageBoxButton.No);
+
+        await app.Programs.RunSetupAsync();
+
+        Assert.Equal(["Warning|ConflictWarning|Yes,No"], app.Questions.Asked);
     }
 
     [Fact]

@@ -14,13 +14,13 @@ public class ScheduleTabTests
     private static ScheduleItem[] Saved(TestApp app)
         => new ScheduleListReaderDb(app.Folder.DataSource).Read(new ScheduleListWriterDb(app.Folder.DataSource)).GetSafe().ToArray();
 
-    /// <summary>Adds a renew job through the edit dialog; validation always asks for the source's server address.</summary>
+    /// <summary>Adds a renew job through the edit dialog, with the test's local update folder as its source.</summary>
     private static async Task<ScheduleItemViewModel> AddJob(TestApp app, string name)
     {
         app.Windows.Dialog = vm =>
         {
             var edit = (ScheduleEditViewModel)vm;
-            (edit.Name, edit.SettingsPrograms.Source.FtpServerAddr) = (name, "ftp.example");
+            edit.Name = name;
             edit.OnClickOkCommand.Execute(null);
         };
         await app.Schedule.AddAsync();
@@ -28,7 +28,7 @@ public class ScheduleTabTests
     }
 
     [Fact]
-    public async Task AddThroughEditDialogRefusesEmptyNameNoDayAndZeroIntervalAndCountsDefaultNamesUp()
+    public async Task AddThroughEditDialogRefusesEmptyNameNoDayZeroIntervalAndNoSourceAddressAndCountsDefaultNamesUp()
     {
         using var app = new TestApp();
         var defaultNames = new List<string>();
@@ -36,16 +36,16 @@ public class ScheduleTabTests
         {
             var edit = (ScheduleEditViewModel)vm;
             defaultNames.Add(edit.Name);
-            edit.SettingsPrograms.Source.FtpServerAddr = "ftp.example";
             if (defaultNames.Count == 1)
             {
-                edit.Name = "";
+                // The server has no address; the local folder, used once chosen again, has one.
+                (edit.Name, edit.SettingsPrograms.IsRenewModeLocal) = ("", false);
                 edit.IsPeriodCheckedMon = edit.IsPeriodCheckedTue = edit.IsPeriodCheckedWed = edit.IsPeriodCheckedThu =
                     edit.IsPeriodCheckedFri = edit.IsPeriodCheckedSat = edit.IsPeriodCheckedSun = false;
                 (edit.SchedulePeriodType, edit.IntervalHrs) = (SchedulePeriodType.OnInterval, 0);
                 edit.OnClickOkCommand.Execute(null);
                 Assert.True(TestFolder.WaitFor(() => !app.Questions.Asked.IsEmpty));
-                (edit.Name, edit.IsPeriodCheckedMon, edit.IntervalHrs) = (defaultNames[0], true, 2);
+                (edit.Name, edit.IsPeriodCheckedMon, edit.IntervalHrs, edit.SettingsPrograms.IsRenewModeLocal) = (defaultNames[0], true, 2, true);
             }
             edit.OnClickOkCommand.Execute(null);
         };
@@ -53,7 +53,7 @@ public class ScheduleTabTests
         await app.Schedule.AddAsync();
         await app.Schedule.AddAsync();
 
-        var refused = string.Join(Environment.NewLine, "ValidationIncorrectDataFound", "ValidationNameEmpty", "ValidationNoDaysSelected", "ValidationWrongInterval");
+        var refused = string.Join(Environment.NewLine, "ValidationIncorrectDataFound", "ValidationNameEmpty", "ValidationNoDaysSelected", "ValidationWrongInterval", "ValidationWrongSourceAddress");
         Assert.Equal([$"Warning|{refused}|Ok"], app.Questions.Asked);
         Assert.Equal(["NamePrefixAutoRenewSelected 1", "NamePrefixAutoRenewSelected 2"], defaultNames);
         Assert.Equal(defaultNames, app.Schedule.ScheduleItems.Select(m => m.Name));
@@ -92,6 +92,46 @@ public class ScheduleTabTests
         Assert.Equal(("Night renew", TimeSpan.FromHours(3)), (saved.Name, saved.SchedulePeriod.ScheduleTime));
         Assert.Equal((true, "ops@example.com", true), (saved.JournalSettings.IsActive, saved.JournalSettings.ReceiverMail, saved.JournalSettings.UseSmtp));
         Assert.Equal("EveryDay, At 03:00", row.TimeString);
+    }
+
+    [Fact]
+    public async Task SourceTypedAfterTheProxyDialogIsSaved()
+    {
+        using var app = new TestApp();
+        app.Windows.Dialog = vm =>
+        {
+            if (vm is ProxySettingsViewModel proxy)
+            {
+                proxy.OnClickOkCommand.Execute(null);
+                return;
+            }
+            var edit = (ScheduleEditViewModel)vm;
+            edit.ProxySettingsAsync().GetAwaiter().GetResult();
+            (edit.SettingsPrograms.IsRenewModeLocal, edit.SettingsPrograms.Address) = (false, "ftp.mirror.test");
+            edit.OnClickOkCommand.Execute(null);
+        };
+
+        await app.Schedule.AddAsync();
+
+        var source = Saved(app).Single().SettingsPrograms.SourceInfo;
+        Assert.Equal((false, "ftp.mirror.test"), (source.IsRenewModeLocal, source.FtpServerAddr));
+    }
+
+    [Fact]
+    public async Task ProgramsDialogClosedByItsTitleBarLeavesTheProgramsAsTheyWere()
+    {
+        using var app = new TestApp(source => { source.Publish("P1", "1.0"); source.Publish("P2", "1.0"); });
+        app.Windows.Dialog = vm =>
+        {
+            // The programs dialog is closed without OK or Cancel.
+            if (vm is not ScheduleEditViewModel edit) return;
+            edit.SelectProgramsAsync().GetAwaiter().GetResult();
+            edit.OnClickOkCommand.Execute(null);
+        };
+
+        await app.Schedule.AddAsync();
+
+        Assert.Equal(["P1", "P2"], Saved(app).Single().SettingsPrograms.ProgramIds);
     }
 
     [Fact]

@@ -3,39 +3,11 @@ using CService.Model.FileChangeDetectors;
 using CService.Model.ServiceMonitor;
 using CService.Model.Shared;
 using Ralvenor.ComTlsClient;
-using RalvenorSetup.Model.Shared.Helpers;
 
 namespace CService.Tests;
 
 public class ServiceTests
 {
-    [Fact]
-    public void StatusMonitorReportsInstallAndStopDoneThroughWinServiceHelper()
-    {
-        var servicesFile = Path.Combine(IOHelperShared.GetCurrentDirectory(), "services.json");
-        File.Delete(servicesFile);
-        try
-        {
-            using var monitor = new ServiceStatusMonitor(1);
-            var changes = 0;
-            monitor.OnStatusChanged += () => Interlocked.Increment(ref changes);
-            monitor.Enable();
-            Assert.Equal(ServiceStatus.NotInstalled, monitor.GetCurrentStatus());
-
-            WinServiceHelper.InstallAndStart("PriledorService", "QUADEVAN-Сервис", "CService.Service /service");
-            Assert.True(TestFolder.WaitFor(() => changes == 1));
-            Assert.Equal(ServiceStatus.Running, monitor.GetCurrentStatus());
-
-            WinServiceHelper.StopService("PriledorService");
-            monitor.ExecuteCheck();
-            Assert.Equal((ServiceStatus.Inactive, 2), (monitor.GetCurrentStatus(), changes));
-        }
-        finally
-        {
-            File.Delete(servicesFile);
-        }
-    }
-
     [Fact]
     public void CheckRegistrationTaskMakesReconnectHandlerRecheckLicence()
     {

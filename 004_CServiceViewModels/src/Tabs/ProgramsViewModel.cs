@@ -1140,10 +1140,8 @@ namespace CService.ViewModels.Tabs
 
 		        if (fileExists)
 		        {
-			        // Reuses fileExists as the go-ahead flag. Declining the conflict prompt lands
-			        // in the else branch and shows the file-not-found message.
-			        fileExists = await this.CheckConflicts(
-				        new[] { selectedItem.ProgramItem.Id }, TaskTypeEnum.TaskTypeService);
+			        if (!await this.CheckConflicts(
+				        new[] { selectedItem.ProgramItem.Id }, TaskTypeEnum.TaskTypeService)) return;
 		        }
 
 		        if (fileExists)

@@ -12,15 +12,15 @@ namespace CService.ViewModels.Window
     {
         /// <summary>
         /// Runs the current step for the current item on the worker thread. Each result message is
-        /// routed to the item and written to the journal. A user cancel aborts the whole run; any
-        /// other exception becomes an error of this item and aborts the rest only with stop-on-error.
+        /// routed to the item and written to the journal. A user cancel, thrown by the step or requested
+        /// before it starts or while it runs, aborts the whole run; any other exception becomes an
+        /// error of this item and aborts the rest only with stop-on-error.
         /// </summary>
         private void DoWork(object sender, DoWorkEventArgs e)
         {
             var execItem = _executionItems[_currentItemIndex];
             var execAction = _actions[_currentActionIndex];
             var errors = new List<KeyValuePair<ResultMessage, bool>>();
-            execAction.SetActionStatus(execItem, ProgramItemExecutionStatus.Run);
 
             void OnNewMessage(ResultMessage m)
             {
@@ -31,7 +31,14 @@ namespace CService.ViewModels.Window
             _uiInteractionItem.ResultMessagesHandler.NewMessage += OnNewMessage;
             try
             {
+                _uiInteraction.ThrowIfCancelled();
+                execAction.SetActionStatus(execItem, ProgramItemExecutionStatus.Run);
                 execAction.RunAction(_uiInteractionItem, execItem.ProgramItem, _windowHandle);
+                if (_uiInteraction.ProgressInteraction.CancellationPending)
+                {
+                    _wasCancelled = true;
+                    ResultStatus = (int)ExecutableViewModeResultStatus.AbortExecution;
+                }
             }
             catch (UserCancelledException ex)
             {

@@ -383,7 +383,7 @@ namespace CService.ViewModels.Window
 
             _completeAction?.Invoke();
 
-            _run.End(RunStatusEnum.Completed, "");
+            _run.End(_wasCancelled ? RunStatusEnum.Cancelled : RunStatusEnum.Completed, _wasCancelled ? "Cancelled by user." : "");
 
             ButtonText = ViewModelLocalizer.GetValue("Global", "Ok");
             IsWorkerCompleted = true;
@@ -406,7 +406,7 @@ namespace CService.ViewModels.Window
         /// <summary>
         /// While the worker runs, cancel is requested on both the overall and the per-step
         /// progress; the window stays open until the worker completes. After completion the window
-        /// closes and the run is ended as cancelled.
+        /// closes; the run was already ended at completion.
         /// </summary>
         public void Exit(bool exit)
         {

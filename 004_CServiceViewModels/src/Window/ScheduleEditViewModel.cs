@@ -456,9 +456,9 @@ public class ScheduleEditViewModel : ViewModelExt<bool>
             {
                 messages.Add(ViewModelLocalizer.GetValue("ValidationWrongRenewSaveFolder"));
             }
-            // The source address is required for every programs job, whichever actions are
-            // enabled.
-            if (string.IsNullOrWhiteSpace(SettingsPrograms.Source.FtpServerAddr))
+            // The address of the source the job uses (the local folder in local mode, else the
+            // server) is required for every programs job, whichever actions are enabled.
+            if (string.IsNullOrWhiteSpace(SettingsPrograms.Address))
             {
                 messages.Add(ViewModelLocalizer.GetValue("ValidationWrongSourceAddress"));
             }
@@ -532,6 +532,7 @@ public class ScheduleEditViewModel : ViewModelExt<bool>
         if (await _windowManagerCService.ProxyEditWindow(_uIInteraction, _messageBoxService, si, false, false, this))
         {
             _scheduleItem.SettingsPrograms.SourceInfo = si;
+            SettingsPrograms.Source = new SourceViewModel(si);
         }
     }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using CService.Model.Shared;
 using NLog;
 using Ralvenor.ComTlsClient;
+using Ralvenor.Localization;
 using RalvenorSetup.Model.Shared;
 using RalvenorSetup.Model.Shared.Helpers;
 
@@ -40,9 +41,8 @@ public class RegistCheckTimer : IDisposable
             if (_licence.GetMode() == 1) return;
             _timer.Change(Timeout.Infinite, Timeout.Infinite);
             Logger.Info("No reg. Stopping...");
-            var warning = $"{CommonInfo.RalvenorCServiceDisplayNameByLang}: the program is not registered, the service stops.";
-            EventLog.WriteEntry("CService", warning, EventLogEntryType.Warning, 0, 1);
-            Mail(warning);
+            EventLog.WriteEntry("CService", Text("ProgramNotRegisteredWarn"), EventLogEntryType.Warning, 0, 1);
+            Mail();
             _stopAction();
         }
         catch (Exception e)
@@ -51,7 +51,11 @@ public class RegistCheckTimer : IDisposable
         }
     }
 
-    private void Mail(string warning)
+    /// <summary>The texts of the service's start (Starter) for the same event.</summary>
+    private static string Text(string key) =>
+        string.Format(Localizer.Instance.GetValue("CService.Model", "Starter", key), CommonInfo.RalvenorCServiceDisplayNameByLang);
+
+    private void Mail()
     {
         try
         {
@@ -65,7 +69,7 @@ public class RegistCheckTimer : IDisposable
                     Password = journal.SmtpPassword,
                     EnableSsl = journal.EnableSsl
                 }, journal.ReceiverMail, journal.SenderMail,
-                $"{CommonInfo.RalvenorCServiceDisplayNameByLang}: not registered", warning, [], false);
+                Text("ServiceNoLicMailSubj"), Text("ServiceNoLicMailBody"), [], true);
         }
         catch (Exception e)
         {

@@ -135,7 +135,7 @@ public class ScheduleListTimer : IDisposable
 
     private void RunItem(ScheduleItem item)
     {
-        var run = new Run { StartDate = DateTime.Now, IsService = _isService, ScheduleItem = item, Status = RunStatusEnum.Started };
+        var run = new Run { StartDate = DateTime.Now, IsService = _isService, ScheduleItem = item, Status = RunStatusEnum.Running };
         run.Write();
         _licence.CheckRegistration();
         if (_licence.GetMode() != 1)
@@ -145,8 +145,6 @@ public class ScheduleListTimer : IDisposable
             _journal.Save();
             return;
         }
-        run.Status = RunStatusEnum.Running;
-        run.Write();
         try
         {
             new ScheduleMainRunner(UIInteractionClass.Auto, item, run, _journal, _loadPrograms, _getSettings, _windowManager, _isService, true).Run();

@@ -1,6 +1,6 @@
 namespace CService.Model.Shared.DialogResults;
 
-public class SelectProgramsDialogResult
+public struct SelectProgramsDialogResult
 {
     public bool Result { get; set; }
     public IEnumerable<ProgramItem> Items { get; set; }
