@@ -15,7 +15,7 @@ public static class CommonReader
     /// Unfinished runs (Registered, Started, Running) not skipped by the user whose programs job
     /// shares a program id and does that kind of task: renew is DoRenew or DoSaveRenew, restore is
     /// BeforeRenewCheckRepair, download and distr are DoSaveDistr. All and Installed jobs share every
-    /// program; other task kinds never conflict.
+    /// program; other task kinds never conflict. Each run holds its Id and schedule item only.
     /// </summary>
     public static IEnumerable<Run> ReadConflictRuns(IEnumerable<string> programIds, TaskTypeEnum taskType)
     {
@@ -23,7 +23,7 @@ public static class CommonReader
         var runs = new List<Run>();
         using var connection = Db.Open(CServiceCommonInfo.DatabaseDataSource);
         using var reader = connection.Command(
-            "select s.id, s.name, s.settings, r.id, r.status, r.comment, r.startdate, r.programids, r.isserviceyn" +
+            "select s.id, s.name, s.settings, r.id" +
             " from run r join schedule s on s.id = r.scheduleid" +
             " where s.issystem = 0 and r.UserSkippedCheckYN <> 'Y' and r.status in ($registered, $started, $running)" +
             " order by r.id",
@@ -33,16 +33,7 @@ public static class CommonReader
         {
             var item = ScheduleListReaderDb.ReadItem(reader);
             if (!SharesProgram(item, ids) || !DoesTask(item.SettingsPrograms, taskType)) continue;
-            runs.Add(new Run
-            {
-                ScheduleItem = item,
-                Id = reader.GetInt64(3),
-                Status = Enum.Parse<RunStatusEnum>(reader.GetString(4)),
-                Comment = reader.GetStringOrNull(5),
-                StartDate = reader.GetDateTime(6),
-                ProgramIds = reader.GetStringOrNull(7)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? [],
-                IsService = reader.GetString(8) == "Y"
-            });
+            runs.Add(new Run { ScheduleItem = item, Id = reader.GetInt64(3) });
         }
         return runs;
     }

@@ -1,7 +1,7 @@
 // Stand-in for the maker's help service (Ralvenor.UI.Wpf): opens the help file with the shell.
-using System.Diagnostics;
 using System.Threading.Tasks;
 using Ralvenor.UI.Common.Abstractions;
+using RalvenorSetup.Model.Shared.Helpers;
 
 namespace Ralvenor.UI.Wpf
 {
@@ -9,7 +9,7 @@ namespace Ralvenor.UI.Wpf
     {
         public Task ShowHelp(string helpFilePath)
         {
-            Process.Start(new ProcessStartInfo(helpFilePath) { UseShellExecute = true })?.Dispose();
+            CmdHelper.RunCmd(helpFilePath);
             return Task.CompletedTask;
         }
     }

@@ -47,10 +47,7 @@ namespace Ralvenor.UI.Wpf
         /// <summary>Header drag: moves the window while the left button is held.</summary>
         protected void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed)
-            {
-                DragMove();
-            }
+            DragMove();
         }
 
         /// <summary>

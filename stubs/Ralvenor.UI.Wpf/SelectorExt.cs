@@ -1,6 +1,5 @@
 // Stand-in for the maker's selection behaviour (Ralvenor.UI.Wpf): hands a list's selected items to
 // a view-model command each time the selection changes, since SelectedItems cannot be bound.
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -10,10 +9,7 @@ namespace Ralvenor.UI.Wpf
 {
     public static class SelectorExt
     {
-        /// <summary>
-        /// Executed with the selector's SelectedItems (a DataGrid's or ListBox's; the single
-        /// SelectedItem in a one-element list for other selectors) after each selection change.
-        /// </summary>
+        /// <summary>Executed with the grid's SelectedItems after each selection change.</summary>
         public static readonly DependencyProperty SelectedItemsCommandProperty =
             DependencyProperty.RegisterAttached("SelectedItemsCommand", typeof(ICommand), typeof(SelectorExt),
                 new PropertyMetadata(null, OnSelectedItemsCommandChanged));
@@ -24,7 +20,7 @@ namespace Ralvenor.UI.Wpf
 
         private static void OnSelectedItemsCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if (d is not Selector selector)
+            if (d is not MultiSelector selector)
             {
                 return;
             }
@@ -38,20 +34,8 @@ namespace Ralvenor.UI.Wpf
 
         private static void Selector_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // SelectionChanged bubbles: a selector inside a row must not report as the list.
-            if (!ReferenceEquals(e.OriginalSource, sender))
-            {
-                return;
-            }
-
-            var selector = (Selector)sender;
-            IList items = selector switch
-            {
-                MultiSelector multiSelector => multiSelector.SelectedItems,
-                ListBox listBox => listBox.SelectedItems,
-                _ => selector.SelectedItem is null ? new object[0] : new[] { selector.SelectedItem }
-            };
-
+            var selector = (MultiSelector)sender;
+            var items = selector.SelectedItems;
             var command = GetSelectedItemsCommand(selector);
             if (command?.CanExecute(items) == true)
             {

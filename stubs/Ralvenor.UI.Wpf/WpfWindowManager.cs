@@ -1,5 +1,5 @@
-// Stand-in for the maker's WPF window manager of the update tools (RalvenorTools.UI.Wpf): keeps
-// the handle of the window that owns the tools' windows.
+// Stand-in for the maker's WPF window manager of the update tools (RalvenorTools.UI.Wpf): the
+// stand-in tools open no windows of their own, so the owner handle is not needed.
 using System;
 using RalvenorSetup.Model.Shared;
 
@@ -7,9 +7,6 @@ namespace RalvenorTools.UI.Wpf
 {
     public class WpfWindowManager : IWindowManager
     {
-        /// <summary>The owner window handle last given by SetApplicationHandler.</summary>
-        public IntPtr Handle { get; private set; }
-
-        public void SetApplicationHandler(IntPtr hwnd) => Handle = hwnd;
+        public void SetApplicationHandler(IntPtr hwnd) { }
     }
 }

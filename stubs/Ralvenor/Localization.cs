@@ -1,5 +1,5 @@
-// Stand-in for the maker's localizer (Ralvenor.Localization). It keeps the assemblies it is given
-// and answers every lookup with the key itself: no localized texts ship.
+// Stand-in for the maker's localizer (Ralvenor.Localization). It answers every lookup with the key
+// itself: no localized texts ship.
 using System.Reflection;
 
 namespace Ralvenor.Localization
@@ -26,10 +26,9 @@ namespace Ralvenor.Localization
         public const string HelpNotFound = nameof(HelpNotFound);
     }
 
+    /// <summary>The assemblies holding the texts are not kept: there are no texts to look up in them.</summary>
     public class Localizer
     {
-        private readonly List<Assembly> _assemblies = new();
-
         public static Localizer Instance { get; } = new();
 
         public LocalizationLanguage? CurrentLang { get; private set; }
@@ -37,13 +36,13 @@ namespace Ralvenor.Localization
         public IEnumerable<LocalizationLanguageInfo> Languages { get; } =
             Enum.GetValues<LocalizationLanguage>().Select(l => new LocalizationLanguageInfo(l)).ToArray();
 
-        public void AddAssemblies(params Assembly[] assemblies) => _assemblies.AddRange(assemblies.Where(a => !_assemblies.Contains(a)));
+        public void AddAssemblies(params Assembly[] assemblies) { }
 
         public bool TryAddAssembly(string assemblyName, List<KeyValuePair<string, string>> redirects)
         {
             try
             {
-                AddAssemblies(Assembly.Load(assemblyName));
+                Assembly.Load(assemblyName);
                 return true;
             }
             catch (Exception)

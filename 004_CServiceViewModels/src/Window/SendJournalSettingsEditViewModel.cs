@@ -14,7 +14,6 @@ public class SendJournalSettingsEditViewModel : ViewModelExt<bool>
 {
     private readonly JournalSettings _settings;
     private readonly JournalSettings _edited;
-    private IntPtr _windowHandle;
 
     public SendJournalSettingsEditViewModel(JournalSettings settings, JournalSettings baseSettings, IMessageBox messageBoxService)
     {
@@ -22,7 +21,8 @@ public class SendJournalSettingsEditViewModel : ViewModelExt<bool>
         _edited = settings.Clone();
     }
 
-    public void SetWindowHandle(IntPtr handle) => _windowHandle = handle;
+    /// <summary>The dialog shows no message box of its own, so the handle is not kept.</summary>
+    public void SetWindowHandle(IntPtr handle) { }
 
     public bool ErrorsOnly
     {

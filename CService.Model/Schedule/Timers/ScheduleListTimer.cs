@@ -2,7 +2,6 @@ using CService.Model.Enums;
 using CService.Model.Schedule.Runners;
 using CService.Model.ServiceMonitor;
 using CService.Model.Shared;
-using CService.Model.Shared.Enums;
 using CService.Model.Shared.Schedule;
 using NLog;
 using Ralvenor.ComTlsClient;
@@ -98,7 +97,6 @@ public class ScheduleListTimer : IDisposable
 
     private static bool IsDue(SchedulePeriod period, DateTime after, DateTime until)
     {
-        if (period.PeriodType == SchedulePeriodType.OnInterval && period.IntervalHrs <= 0) return false;
         for (var date = after.Date; date <= until.Date; date = date.AddDays(1))
         {
             if (period.GetDueTimes(date).Any(m => m > after && m <= until)) return true;

@@ -22,8 +22,8 @@ public class SchedulePeriod
 
     /// <summary>
     /// The times the period fires on the date: none on an unselected day; ScheduleTime once;
-    /// OnInterval at IntervalStartTime and every IntervalHrs after it until midnight. Times of 24 h
-    /// or more count as their time of day.
+    /// OnInterval at IntervalStartTime and every IntervalHrs after it until midnight (never with no
+    /// interval). Times of 24 h or more count as their time of day.
     /// </summary>
     public IEnumerable<DateTime> GetDueTimes(DateTime date)
     {
@@ -33,7 +33,7 @@ public class SchedulePeriod
             yield return date.Date + TimeOfDay(ScheduleTime);
             yield break;
         }
-        for (var time = TimeOfDay(IntervalStartTime); time < TimeSpan.FromDays(1); time += TimeSpan.FromHours(IntervalHrs))
+        for (var time = TimeOfDay(IntervalStartTime); IntervalHrs > 0 && time < TimeSpan.FromDays(1); time += TimeSpan.FromHours(IntervalHrs))
             yield return date.Date + time;
     }
 

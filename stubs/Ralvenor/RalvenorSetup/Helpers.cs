@@ -129,71 +129,61 @@ namespace RalvenorSetup.Model.Shared.Helpers
             public bool Running { get; set; }
         }
 
-        private static readonly object Sync = new();
-        private static string FileName => Path.Combine(IOHelperShared.GetCurrentDirectory(), "services.json");
+        private static readonly JsonFileStore<ServiceState> Services = new("services.json");
 
         public static void InstallAndStart(string serviceName, string displayName, string commandLine)
-            => Update(s => s[serviceName] = new ServiceState { DisplayName = displayName, CommandLine = commandLine, Running = true });
+            => Services.Update(s => s[serviceName] = new ServiceState { DisplayName = displayName, CommandLine = commandLine, Running = true });
 
-        public static void StopService(string serviceName) => Update(s =>
+        public static void StopService(string serviceName) => Services.Update(s =>
         {
             if (s.TryGetValue(serviceName, out var state)) state.Running = false;
         });
 
         /// <summary>The service's state, or null when it is not installed.</summary>
-        public static ServiceState GetService(string serviceName)
-        {
-            lock (Sync) return Read().GetValueOrDefault(serviceName);
-        }
-
-        private static void Update(Action<Dictionary<string, ServiceState>> change)
-        {
-            lock (Sync)
-            {
-                var services = Read();
-                change(services);
-                File.WriteAllText(FileName, JsonSerializer.Serialize(services));
-            }
-        }
-
-        private static Dictionary<string, ServiceState> Read()
-            => File.Exists(FileName) ? JsonSerializer.Deserialize<Dictionary<string, ServiceState>>(File.ReadAllText(FileName)) : new();
+        public static ServiceState GetService(string serviceName) => Services.Read().GetValueOrDefault(serviceName);
     }
 
     /// <summary>Registry autostart stand-in: the user's and the machine's entries live in autostart.json in the program folder.</summary>
     public static class RegistryHelper
     {
         private const string User = "HKCU", Machine = "HKLM";
-        private static readonly object Sync = new();
-        private static string FileName => Path.Combine(IOHelperShared.GetCurrentDirectory(), "autostart.json");
+        private static readonly JsonFileStore<string> Entries = new("autostart.json");
 
-        public static bool CheckStartup(string name) => Read().ContainsKey($"{User}\\{name}");
+        public static bool CheckStartup(string name) => Entries.Read().ContainsKey($"{User}\\{name}");
 
-        public static bool CheckStartupLM(string name) => Read().ContainsKey($"{Machine}\\{name}");
+        public static bool CheckStartupLM(string name) => Entries.Read().ContainsKey($"{Machine}\\{name}");
 
         public static bool AddStartup(string name, string commandLine)
         {
-            Update(e => e[$"{User}\\{name}"] = commandLine);
+            Entries.Update(e => e[$"{User}\\{name}"] = commandLine);
             return true;
         }
 
-        public static void RemoveStartup(string name) => Update(e => e.Remove($"{User}\\{name}"));
+        public static void RemoveStartup(string name) => Entries.Update(e => e.Remove($"{User}\\{name}"));
 
-        public static void RemoveStartupLM(string name) => Update(e => e.Remove($"{Machine}\\{name}"));
+        public static void RemoveStartupLM(string name) => Entries.Update(e => e.Remove($"{Machine}\\{name}"));
+    }
 
-        private static void Update(Action<Dictionary<string, string>> change)
+    /// <summary>A dictionary kept as JSON in a file of the program folder, read and changed under one lock.</summary>
+    internal sealed class JsonFileStore<T>(string fileName)
+    {
+        private readonly object _sync = new();
+
+        private string FileName => Path.Combine(IOHelperShared.GetCurrentDirectory(), fileName);
+
+        public Dictionary<string, T> Read()
         {
-            lock (Sync)
+            lock (_sync) return File.Exists(FileName) ? JsonSerializer.Deserialize<Dictionary<string, T>>(File.ReadAllText(FileName)) : new();
+        }
+
+        public void Update(Action<Dictionary<string, T>> change)
+        {
+            lock (_sync)
             {
                 var entries = Read();
                 change(entries);
                 File.WriteAllText(FileName, JsonSerializer.Serialize(entries));
             }
-        }
-
-        private static Dictionary<string, string> Read()
-        {
-            lock (Sync) return File.Exists(FileName) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FileName)) : new();
         }
     }
 

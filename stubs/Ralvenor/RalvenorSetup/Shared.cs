@@ -37,9 +37,7 @@ namespace RalvenorSetup.Model.Shared
     /// <summary>Window manager with no windows, for runs without a UI.</summary>
     public class FakeWindowManagerRalvenorTools : IWindowManager
     {
-        public IntPtr Handle { get; private set; }
-
-        public void SetApplicationHandler(IntPtr hwnd) => Handle = hwnd;
+        public void SetApplicationHandler(IntPtr hwnd) { }
     }
 }
 

@@ -148,25 +148,23 @@ namespace RalvenorSetup.Model.Shared.UIInteraction.ForAuto
 
 namespace RalvenorSetup.Model.Shared.UIInteraction
 {
-    /// <summary>Progress on a BackgroundWorker: values go to ReportProgress, cancel to CancelAsync.</summary>
+    /// <summary>
+    /// Progress on a BackgroundWorker: values (0..100) go to ReportProgress as they are, cancel to
+    /// CancelAsync.
+    /// </summary>
     public class ProgressInteractionWorker : IProgressInteraction
     {
         private readonly BackgroundWorker _worker;
         private volatile bool _cancel;
 
-        public ProgressInteractionWorker(BackgroundWorker worker, int maximum)
-        {
-            _worker = worker;
-            Maximum = maximum;
-        }
+        public ProgressInteractionWorker(BackgroundWorker worker, int maximum) => _worker = worker;
 
-        public int Maximum { get; private set; }
         public int[] Parts { get; set; }
         public bool CancellationPending => _cancel;
 
         public void NextPart() { }
 
-        public void SetPartDetails(int maximum) => Maximum = maximum;
+        public void SetPartDetails(int maximum) { }
 
         public void ReportProgress(int value) => _worker.ReportProgress(value);
 

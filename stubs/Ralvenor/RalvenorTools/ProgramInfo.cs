@@ -37,17 +37,10 @@ namespace RalvenorTools.Model.Shared.ProgramInfo
         private readonly VersionsIni _versionsIni;
         private readonly RenewIniList _renewIni;
 
-        /// <summary>A null versionsIni is discovered from autoRenew.</summary>
         public ProgramInfoLoader(IAutoRenewIni autoRenew, UIInteractionClass ui, VersionsIni versionsIni)
         {
             _ui = ui;
             UpdateFolders.Remember(autoRenew);
-            if (versionsIni == null)
-            {
-                var discovery = new VersionsIniDiscovery(autoRenew);
-                discovery.Discover();
-                versionsIni = discovery.VersionsIni;
-            }
             _versionsIni = versionsIni;
             _renewIni = ProgramSearcher.FindRenewIniList();
             if (_renewIni.Exists()) _renewIni.Read();

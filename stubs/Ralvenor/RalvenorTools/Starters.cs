@@ -47,16 +47,12 @@ namespace RalvenorTools.Model.Setup.Starters
             ui.ResultMessagesHandler.HandleMessage(message, type);
         }
 
-        /// <summary>The latest version of the program named by the source's versions.ini (discovered when not given).</summary>
-        public static string LatestVersion(string programId, IAutoRenewIni autoRenew, VersionsIni versionsIni)
+        /// <summary>The latest version of the program named by the source's versions.ini.</summary>
+        public static string LatestVersion(string programId, IAutoRenewIni autoRenew)
         {
-            if (versionsIni == null || !versionsIni.Exists())
-            {
-                var discovery = new VersionsIniDiscovery(autoRenew);
-                discovery.Discover();
-                versionsIni = discovery.VersionsIni;
-            }
-            return versionsIni.LatestVersion(programId);
+            var discovery = new VersionsIniDiscovery(autoRenew);
+            discovery.Discover();
+            return discovery.VersionsIni.LatestVersion(programId);
         }
     }
 
@@ -74,7 +70,6 @@ namespace RalvenorTools.Model.Setup.Starters
         private readonly UIInteractionClass _ui;
         private readonly RenewOptionsEnum _options;
         private readonly IAutoRenewIni _autoRenew;
-        private readonly VersionsIni _versionsIni;
         private readonly bool _backupFiles;
         private readonly bool _closePrograms;
 
@@ -82,7 +77,7 @@ namespace RalvenorTools.Model.Setup.Starters
         public AutoRenewStarter(string installedPath, string targetVersion, UIInteractionClass ui, IWindowManager windowManager,
             RenewOptionsEnum options, IAutoRenewIni autoRenew, RenewIniList renewIni = null, VersionsIni versionsIni = null,
             OSRouteMode osRoute = default, int p = -1, bool backupFiles = false, string setupDirectory = null, bool closePrograms = false)
-            : this(UpdateFolders.ReadSetupIni(installedPath), targetVersion, ui, options, autoRenew, versionsIni, backupFiles, closePrograms)
+            : this(UpdateFolders.ReadSetupIni(installedPath), targetVersion, ui, options, autoRenew, backupFiles, closePrograms)
         {
             _installedPath = installedPath;
         }
@@ -94,19 +89,18 @@ namespace RalvenorTools.Model.Setup.Starters
         public AutoRenewStarter(SetupIni setupIni, int storeRenewVersionsNum, UIInteractionClass ui, IWindowManager windowManager,
             RenewOptionsEnum options, IAutoRenewIni autoRenew, RenewIniList renewIni = null, VersionsIni versionsIni = null,
             OSRouteMode osRoute = default, int p = -1, bool backupFiles = false, string setupDirectory = null, bool closePrograms = false)
-            : this(setupIni, string.Empty, ui, options, autoRenew, versionsIni, backupFiles, closePrograms)
+            : this(setupIni, string.Empty, ui, options, autoRenew, backupFiles, closePrograms)
         {
         }
 
         private AutoRenewStarter(SetupIni setupIni, string targetVersion, UIInteractionClass ui, RenewOptionsEnum options,
-            IAutoRenewIni autoRenew, VersionsIni versionsIni, bool backupFiles, bool closePrograms)
+            IAutoRenewIni autoRenew, bool backupFiles, bool closePrograms)
         {
             _setupIni = setupIni;
             _targetVersion = targetVersion ?? string.Empty;
             _ui = ui;
             _options = options;
             _autoRenew = UpdateFolders.Remember(autoRenew);
-            _versionsIni = versionsIni;
             _backupFiles = backupFiles;
             _closePrograms = closePrograms;
         }
@@ -143,7 +137,7 @@ namespace RalvenorTools.Model.Setup.Starters
                 return;
             }
 
-            var target = _targetVersion.Length > 0 ? _targetVersion : StarterSupport.LatestVersion(id, _autoRenew, _versionsIni);
+            var target = _targetVersion.Length > 0 ? _targetVersion : StarterSupport.LatestVersion(id, _autoRenew);
             if (target.Length == 0 && Has(RenewOptionsEnum.UseOnlyLocalFiles) && !Has(RenewOptionsEnum.DownloadOnly))
             {
                 target = UpdateFolders.Versions(saved).LastOrDefault() ?? string.Empty;
