@@ -21,7 +21,7 @@ public class ExecutionTests
     private static string Versions(TestApp app) => string.Join(",", app.Programs.ProgramItems.Select(m => m.InstalledVersion));
 
     private static object RunRecord(TestApp app) => app.Folder.Scalar(
-        "select r.status || '|' || r.comment || '|' || r.programids from run r join schedule s on s.id = r.scheduleid where s.issystem = 1");
+        "select r.status || '|' || r.comment || '|' || r.programids from run r join schedule s on s.id = r.scheduleid where s.issystem = 1 order by r.id desc");
 
     /// <summary>The user cancels as the first program's first step starts.</summary>
     private static void CancelAtFirstStep(TestApp app) => app.Windows.OnExecution = execution => execution.ExecutionItems[0].PropertyChanged += (_, e) =>
@@ -64,19 +64,25 @@ public class ExecutionTests
         Assert.Equal("Cancelled|Cancelled by user.|P1,P2", RunRecord(app));
     }
 
-    /// <summary>A check counts the user's cancel as no error of its own; the run is still aborted.</summary>
+    /// <summary>A check cancelled as it starts ends that item cancelled, starts no further check and leaves earlier check errors.</summary>
     [Fact]
     public async Task CancelDuringACheckStartsNoFurtherCheck()
     {
         using var app = App(source => { source.Publish("P1", "1.0"); source.Publish("P2", "1.0"); });
-        CancelAtFirstStep(app);
+        File.Delete(app.TestPath("install", "P1", "data", "lib.dll"));
         app.Programs.ResultsSelectionChanged(new[] { app.Program("P1"), app.Program("P2") });
+        await app.Programs.CheckAsync();
+        var errors = app.Program("P1").CheckErrors;
+        CancelAtFirstStep(app);
 
         await app.Programs.CheckAsync();
 
-        var execution = app.Windows.Executions.Single();
+        var execution = app.Windows.Executions[1];
         Assert.Equal(ExecutableViewModeResultStatus.AbortExecution, (ExecutableViewModeResultStatus)execution.ResultStatus);
-        Assert.Equal([[], ["Cancelled by user."]], execution.ExecutionItems.Select(m => m.Errors.ToArray()));
+        Assert.Equal([["Cancelled by user."], ["Cancelled by user."]], execution.ExecutionItems.Select(m => m.Errors.ToArray()));
+        Assert.Equal([$"File missing: {Path.Combine("data", "lib.dll")}"], errors);
+        Assert.Equal(errors, app.Program("P1").CheckErrors);
+        Assert.Contains("P1 Warning Cancelled by user.", new LogJournalContainerDb(false).Read(null, null).Select(m => $"{m.ProgramId} {m.Status} {m.Message}"));
         Assert.Equal("Cancelled|Cancelled by user.|P1,P2", RunRecord(app));
     }
 }

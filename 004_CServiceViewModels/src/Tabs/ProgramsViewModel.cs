@@ -657,9 +657,9 @@ namespace CService.ViewModels.Tabs
 
 			checkStarter.Start().ConfigureAwait(false).GetAwaiter().GetResult();
 
-			// Errors that are only user cancellations count as success and clear CheckErrors. If
-			// any other error exists, every error, cancellations included, is recorded and
-			// reported.
+			// A check with no errors clears CheckErrors; one with only user cancellations leaves
+			// them as they were. If any other error exists, every error, cancellations included,
+			// is recorded and reported.
 			if (checkStarter.CheckVerErrors.Where(m => m.GetType() != typeof(RalvenorSetup.CheckVersion.ErrorResults.CheckVerErrorUserCancelled)).Any())
 			{
 				programItem.CheckErrors = checkStarter.CheckVerErrors.Select(m=>m.GetMessage())
@@ -671,7 +671,7 @@ namespace CService.ViewModels.Tabs
 							ResultMessageType.Error);
 				}
 			}
-			else
+			else if (!checkStarter.CheckVerErrors.Any())
 			{
 				programItem.CheckErrors = new List<string>();
 			}

@@ -13,8 +13,8 @@ namespace CService.ViewModels.Window
         /// <summary>
         /// Runs the current step for the current item on the worker thread. Each result message is
         /// routed to the item and written to the journal. A user cancel, thrown by the step or requested
-        /// before it starts or while it runs, aborts the whole run; any other exception becomes an
-        /// error of this item and aborts the rest only with stop-on-error.
+        /// before it starts or while it runs, becomes this item's error and aborts the whole run; any
+        /// other exception becomes an error of this item and aborts the rest only with stop-on-error.
         /// </summary>
         private void DoWork(object sender, DoWorkEventArgs e)
         {
@@ -34,11 +34,7 @@ namespace CService.ViewModels.Window
                 _uiInteraction.ThrowIfCancelled();
                 execAction.SetActionStatus(execItem, ProgramItemExecutionStatus.Run);
                 execAction.RunAction(_uiInteractionItem, execItem.ProgramItem, _windowHandle);
-                if (_uiInteraction.ProgressInteraction.CancellationPending)
-                {
-                    _wasCancelled = true;
-                    ResultStatus = (int)ExecutableViewModeResultStatus.AbortExecution;
-                }
+                _uiInteraction.ThrowIfCancelled();
             }
             catch (UserCancelledException ex)
             {

@@ -423,7 +423,6 @@ namespace CService.ViewModels.Window
             else
             {
                 OnRequestClose?.Invoke(this, new EventArgs());
-                _run.End(RunStatusEnum.Cancelled, "Cancelled by user.");
             }
         }
         public ObservableCollection<ExecutionProgramItemViewModel> ExecutionItems
