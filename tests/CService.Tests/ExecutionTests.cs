@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CService.Model.LogJournal;
 using CService.Model.Shared.Enums;
 using CService.ViewModels.Entity;
@@ -34,6 +35,11 @@ public class ExecutionTests
     public async Task ErrorOnOneProgramIsReportedTheOtherFinishesJournalSavedAndRunRecorded()
     {
         using var app = App(source => Directory.Delete(Path.Combine(source.Source, "P2", "2.0"), true));
+        var tooltips = new ConcurrentQueue<string>();
+        app.Windows.OnExecution = execution => { foreach (var item in execution.ExecutionItems) item.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(item.DownloadResultTooltip)) tooltips.Enqueue($"{item.ProgramItem.Id} {item.DownloadStatus} {item.DownloadResultTooltip}");
+        }; };
 
         await app.Programs.RenewAsync([app.Program("P1"), app.Program("P2")]);
         var execution = app.Windows.Executions.Single();
@@ -42,6 +48,8 @@ public class ExecutionTests
         Assert.Equal(ExecutableViewModeResultStatus.Error, (ExecutableViewModeResultStatus)execution.ResultStatus);
         Assert.Equal((ProgramItemExecutionStatus.Complete, 0), (execution.ExecutionItems[0].RenewStatus, execution.ExecutionItems[0].Errors.Count));
         Assert.Equal(2, execution.ExecutionItems[1].Errors.Count(m => m.StartsWith("P2: files of version 2.0 not found in ")));
+        Assert.Contains("P1 Complete ResultSuccess", tooltips);
+        Assert.Contains(tooltips, m => m.StartsWith("P2 Run P2: files of version 2.0 not found in "));
         Assert.Equal("2.0,1.0", Versions(app));
         Assert.Equal(["P1 Info ActionDownload", "P1 Info ActionRenew", "P2 Error ActionDownload", "P2 Error ActionRenew"],
             new LogJournalContainerDb(false).Read(null, null).Select(m => $"{m.ProgramId} {m.Status} {m.Comment}"));

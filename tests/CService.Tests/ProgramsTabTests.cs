@@ -38,6 +38,20 @@ public class ProgramsTabTests
     }
 
     [Fact]
+    public async Task ListLoadsAgainAfterALoadFailed()
+    {
+        using var app = App();
+        var loaded = app.Programs.ProgramItems;
+
+        using (File.Open(app.TestPath("source", "versions.ini"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => app.Programs.LoadProgramsAsync(true));
+        await app.Programs.LoadProgramsAsync(true);
+
+        Assert.NotSame(loaded, app.Programs.ProgramItems);
+        Assert.False(app.Programs.RefreshProgramsInRunning);
+    }
+
+    [Fact]
     public void SearchAndHideNotInstalledFilterTheList()
     {
         using var app = App();

@@ -139,11 +139,15 @@ public class ScheduleTabTests
     {
         using var app = new TestApp();
         var row = await AddJob(app, "Night renew");
+        var warnings = new List<bool>();
+        row.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(row.IsNotRegisteredAndActive)) warnings.Add(row.IsNotRegisteredAndActive); };
 
         row.IsActiveWithSaving = false;
         Assert.False(Saved(app).Single().IsActive);
         row.IsActiveWithSaving = true;
         Assert.True(Saved(app).Single().IsActive);
+        row.IsActive = false;
+        Assert.Equal([false, true, false], warnings);
     }
 
     [Fact]

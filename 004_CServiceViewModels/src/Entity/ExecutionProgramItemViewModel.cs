@@ -30,7 +30,7 @@ namespace CService.ViewModels.Entity
 
         /// <summary>
         /// Builds a new collection on every read, so bindings see new errors only when "Errors" is
-        /// raised, as AddError does.
+        /// raised, as AddError does along with both tooltips.
         /// </summary>
         public ObservableCollection<string> Errors { get => new ObservableCollection<string>(_errors.Select(m => m.Key)); }
 
@@ -38,6 +38,8 @@ namespace CService.ViewModels.Entity
         {
             _errors.Add(new KeyValuePair<string, bool>(error, isForDownload));
             OnPropertyChanged("Errors");
+            OnPropertyChanged("DownloadResultTooltip");
+            OnPropertyChanged("ExecResultTooltip");
         } 
 
         /// <summary>
@@ -71,10 +73,11 @@ namespace CService.ViewModels.Entity
             get => _downloadStatus;
             set
             {
-                // The icon and the percentage visibility are derived from the status, so they are
-                // raised here alongside it.
+                // The icon, the tooltip and the percentage visibility are derived from the status, so
+                // they are raised here alongside it.
                 SetAndRaise(ref _downloadStatus, value, "DownloadStatus");
                 OnPropertyChanged("DownloadStatusIcon");
+                OnPropertyChanged("DownloadResultTooltip");
                 OnPropertyChanged("IsDownloadPercentageVisible");
             }
         }
@@ -86,6 +89,7 @@ namespace CService.ViewModels.Entity
             {
                 SetAndRaise(ref _renewStatus, value, "RenewStatus");
                 OnPropertyChanged("RenewStatusIcon");
+                OnPropertyChanged("ExecResultTooltip");
                 OnPropertyChanged("IsRenewPercentageVisible");
             }
         }

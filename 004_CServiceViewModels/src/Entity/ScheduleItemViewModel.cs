@@ -77,6 +77,7 @@ public class ScheduleItemViewModel : ViewModelExt
             _scheduleItem.IsActive = value;
             RaisePropertyChanged(nameof(IsActive));
             RaisePropertyChanged(nameof(IsRegisteredAndActive));
+            RaisePropertyChanged(nameof(IsNotRegisteredAndActive));
         }
     }
 
@@ -94,6 +95,7 @@ public class ScheduleItemViewModel : ViewModelExt
                 _scheduleItem.IsActive = value;
                 RaisePropertyChanged(nameof(IsActive));
                 RaisePropertyChanged(nameof(IsRegisteredAndActive));
+                RaisePropertyChanged(nameof(IsNotRegisteredAndActive));
                 _saveScheduleItemAct(ScheduleItem);
             }
         }

@@ -167,31 +167,35 @@ namespace CService.ViewModels.Tabs
 			// This sets the flag that RefreshProgramItemsAsync checks, so a refresh that starts
 			// during the reload returns at once.
 			this.RefreshProgramsInRunning = true;
-			
-			// Keeps the install paths found by earlier refreshes, keyed by program Id. The rebuilt
-			// items then start with those paths instead of the list's defaults. If two items share
-			// an Id, ToDictionary throws.
-			Dictionary<string, string> existingItemsInstalledPathDic = this.ProgramItems?.ToDictionary(m => m.ProgramItem.Id, m => m.InstalledPath)
-			                                                           ?? new();
-			
-			await this._programList.Load(this._uIinteraction, null, true, progressInteraction);
-
-			this.ProgramItems = new ObservableCollection<ProgramItemViewModel>(this._programList.Select(m => new ProgramItemViewModel(m, this._uIinteraction)
+			try
 			{
-				InstalledPath = existingItemsInstalledPathDic.TryGetValue(m.Id, out var s) ? s : m.InstalledPath,
-			}));
+				// Keeps the install paths found by earlier refreshes, keyed by program Id. The rebuilt
+				// items then start with those paths instead of the list's defaults. If two items share
+				// an Id, ToDictionary throws.
+				Dictionary<string, string> existingItemsInstalledPathDic = this.ProgramItems?.ToDictionary(m => m.ProgramItem.Id, m => m.InstalledPath)
+				                                                           ?? new();
+			
+				await this._programList.Load(this._uIinteraction, null, true, progressInteraction);
+
+				this.ProgramItems = new ObservableCollection<ProgramItemViewModel>(this._programList.Select(m => new ProgramItemViewModel(m, this._uIinteraction)
+				{
+					InstalledPath = existingItemsInstalledPathDic.TryGetValue(m.Id, out var s) ? s : m.InstalledPath,
+				}));
 
 			
-			this.SetIsRegisteredForItems();
-
-			if (useSplash)
-			{
-				_windowManagerCService.SplashHide();
+				this.SetIsRegisteredForItems();
 			}
+			finally
+			{
+				if (useSplash)
+				{
+					_windowManagerCService.SplashHide();
+				}
 			
-			// The flag must be cleared before the refresh below. Otherwise
-			// RefreshProgramItemsAsync sees it set and returns without loading any version info.
-			this.RefreshProgramsInRunning = false;
+				// The flag must be cleared before the refresh below. Otherwise
+				// RefreshProgramItemsAsync sees it set and returns without loading any version info.
+				this.RefreshProgramsInRunning = false;
+			}
 			await this.RefreshProgramItemsAsync(this.ProgramItems, localOnly);
 			
 			// ProgramItems was replaced above, but the refresh changed item data, so the filtered
@@ -334,13 +338,14 @@ namespace CService.ViewModels.Tabs
 		{
 			if (!this._settings.AutoRenew.IsRenewModeLocal)
 			{
+				var programsArray = programs.ToArray();
 				Task.Run(() =>
 				{
 					new DirectoryCleaner(this._settings.DistrSettings.SaveFilesPath,
 							this._settings.AutoRenew.SaveRenewFilesPath,
 							this._settings.StoreRenewVersionsNum,
 							this._settings.StoreDistrVersionsNum)
-						.CleanForPrograms(programs.ToArray());
+						.CleanForPrograms(programsArray);
 				});
 			}
 		}
@@ -1076,6 +1081,7 @@ namespace CService.ViewModels.Tabs
 			}
 			catch (Exception e)
 			{
+				logger.Error(e);
 				foreach (var item in programItems)
 				{
 					item.EndLoading();

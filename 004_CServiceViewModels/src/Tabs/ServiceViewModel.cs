@@ -199,7 +199,10 @@ public class ServiceViewModel : TabViewModelBase
                 await _messageBoxService.ShowAsync(this, string.Format(ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Errors), nameof(Ralvenor.Localization.Errors.HelpNotFound)), "cservice.chm"), ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _ = _messageBoxService.ShowAsync(ex.Message, ViewModelLocalizer.GetValue(nameof(Ralvenor.Localization.Global), nameof(Ralvenor.Localization.Global.Error)), MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
+        }
     }
 
     /// <summary>
