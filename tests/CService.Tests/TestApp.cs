@@ -29,7 +29,7 @@ using RalvenorSetup.Model.Shared.UIInteraction.Interfaces;
 namespace CService.Tests;
 
 /// <summary>
-/// MainViewModel built as 001_part Program.cs builds it, on the test's database, an update source
+/// MainViewModel built as CService/Program.cs builds it, on the test's database, an update source
 /// prepared before the build (the Programs tab loads at once) and renew/distribution folders in the
 /// test folder. Dispose restores appsettings.json and removes what the stand-ins wrote in the
 /// program folder (the test bin folder).
