@@ -240,7 +240,7 @@ namespace CService.ViewModels
             {
                 foreach (var tab in activeTabs) tab.IsSelected = false;
             }
-            // None and any value beyond the array select no tab at all.
+            // Any value beyond the array selects no tab.
             if ((int)selectedTabIndex < ViewModels.Length)
             {
                 ViewModels[(int)selectedTabIndex].IsSelected = true;

@@ -107,10 +107,10 @@ namespace CService.ViewModels.Entity
         /// Complete with errors gives Warning, Complete without gives Success, and any other status
         /// gives None, even if errors were already logged.
         /// </summary>
-        private string GetIconSource(ProgramItemExecutionStatus downloadStatus, bool hasErrors)
+        private string GetIconSource(ProgramItemExecutionStatus status, bool hasErrors)
         {
             string statusIcon;
-            if (downloadStatus == ProgramItemExecutionStatus.Complete) 
+            if (status == ProgramItemExecutionStatus.Complete) 
                 if (hasErrors)
                     statusIcon = "Warning.png";
                 else
@@ -129,13 +129,13 @@ namespace CService.ViewModels.Entity
 
         public bool IsInstalled => _programItem.IsInstalled;
         
-        internal void HandleLogMessage(ResultMessage messageType, bool isForDownload)
+        internal void HandleLogMessage(ResultMessage message, bool isForDownload)
         {
             // Only error and warning messages are recorded; both go into the error list and count
             // as errors for the icons and tooltips.
-            if (messageType.ResultMessageType == ResultMessageType.Error || messageType.ResultMessageType == ResultMessageType.Warning)
+            if (message.ResultMessageType == ResultMessageType.Error || message.ResultMessageType == ResultMessageType.Warning)
             {
-                AddError(messageType.Message, isForDownload);
+                AddError(message.Message, isForDownload);
 
                 OnPropertyChanged("DownloadStatusIcon");
                 OnPropertyChanged("RenewStatusIcon");

@@ -517,8 +517,8 @@ namespace CService.ViewModels.Entity
     }
     
     /// <summary>
-    /// Describes one step of an execution run: a download or a renew. It carries the callbacks that
-    /// run the step and report its status and progress.
+    /// Describes one step of an execution run, shown in its first (download) or second (renew)
+    /// column. It carries the callbacks that run the step and report its status and progress.
     /// </summary>
     class ProgramItemViewModelAction
     {

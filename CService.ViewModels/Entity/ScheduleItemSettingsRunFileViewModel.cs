@@ -15,30 +15,30 @@ namespace CService.ViewModels.Entity;
 public class ScheduleItemSettingsRunFileViewModel : ViewModelExt
 {
     private readonly IMessageBox _messageBoxService;
-    private readonly ScheduleItemSettingsRunFile _scheduleItem;
+    private readonly ScheduleItemSettingsRunFile _scheduleItemSettingsRunFile;
 
-    public ScheduleItemSettingsRunFileViewModel(ScheduleItemSettingsRunFile scheduleItem,  IMessageBox messageBoxService)
+    public ScheduleItemSettingsRunFileViewModel(ScheduleItemSettingsRunFile scheduleItemSettingsRunFile,  IMessageBox messageBoxService)
     {
         _messageBoxService = messageBoxService;
-        _scheduleItem = scheduleItem;
+        _scheduleItemSettingsRunFile = scheduleItemSettingsRunFile;
     }
     
     public string RunFile
     {
-        get => _scheduleItem.FileName;
+        get => _scheduleItemSettingsRunFile.FileName;
         set
         {
-            _scheduleItem.FileName = value;
+            _scheduleItemSettingsRunFile.FileName = value;
             RaisePropertyChanged(nameof(RunFile));
         }
     }
     
     public string Parameters
     {
-        get => _scheduleItem.Parameters;
+        get => _scheduleItemSettingsRunFile.Parameters;
         set
         {
-            _scheduleItem.Parameters = value;
+            _scheduleItemSettingsRunFile.Parameters = value;
             RaisePropertyChanged(nameof(Parameters));
         }
     }

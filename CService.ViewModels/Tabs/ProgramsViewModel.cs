@@ -728,9 +728,9 @@ namespace CService.ViewModels.Tabs
 				}
 				
 				//Проверка версии
-				var uIinteraction = UIInteractionClass.Auto;
+				var checkUIInteraction = UIInteractionClass.Auto;
 				using (var checkStarter = new CheckStarter(programItem.InstalledPath,
-					uIinteraction,
+					checkUIInteraction,
 					this._windowManagerDaoTools))
 				{
 					checkStarter.Start().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -747,7 +747,7 @@ namespace CService.ViewModels.Tabs
 									ResultMessageType.Error);
 						}
 
-						foreach (var resultMessage in uIinteraction.ResultMessagesHandler.Messages)
+						foreach (var resultMessage in checkUIInteraction.ResultMessagesHandler.Messages)
 						{
 							actionUIInteraction.ResultMessagesHandler.HandleMessage(resultMessage.Message,
 									resultMessage.ResultMessageType);
@@ -1073,7 +1073,7 @@ namespace CService.ViewModels.Tabs
 					}
 					finally
 					{
-						// The handler is detached even on failure, so the shared progress object
+						// The handler is detached even on failure, so the progress object
 						// does not keep calling into this item.
 						loadProgress.OnApplyReportProgress -= ReportProgressHandler;
 					}

@@ -275,7 +275,7 @@ namespace CService.ViewModels.Tabs
                     // user is warned and nothing starts.
                     if (!RolesHelper.IsUserAdmin())
                     {
-                        _messageBoxService.ShowAsync(ViewModelLocalizer.GetValue("ServiceView", "WarnAdminRequire"), ViewModelLocalizer.GetValue("Global", "Warning"), Ralvenor.Model.Shared.Enums.MessageBoxIcon.Warning, _getMainWinHandle(), new RalvenorSetup.Model.Shared.MessageBox.MessageBoxButton[1]);
+                        _messageBoxService.ShowAsync(ViewModelLocalizer.GetValue("ServiceView", "WarnAdminRequire"), ViewModelLocalizer.GetValue("Global", "Warning"), Ralvenor.Model.Shared.Enums.MessageBoxIcon.Warning, _getMainWinHandle(), MessageBoxButton.Ok);
                         return;
                     }
                     // Setting IsServiceStarting on a pool thread first lets the button show the
@@ -298,7 +298,7 @@ namespace CService.ViewModels.Tabs
                             }
                             catch (Exception ex)
                             {
-                                _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ServiceView", "ErrServiceStart"), ex.Message), ViewModelLocalizer.GetValue("Global", "Error"), Ralvenor.Model.Shared.Enums.MessageBoxIcon.Error, _getMainWinHandle(), new RalvenorSetup.Model.Shared.MessageBox.MessageBoxButton[1]);
+                                _messageBoxService.ShowAsync(string.Format(ViewModelLocalizer.GetValue("ServiceView", "ErrServiceStart"), ex.Message), ViewModelLocalizer.GetValue("Global", "Error"), Ralvenor.Model.Shared.Enums.MessageBoxIcon.Error, _getMainWinHandle(), MessageBoxButton.Ok);
                             }
                         })
                         .ContinueWith((res) =>
@@ -535,8 +535,7 @@ namespace CService.ViewModels.Tabs
                 };
 
                 // The program list is loaded fresh with Auto interaction and fetched synchronously
-                // through GetResult. ConfigureAwait(false) keeps the continuation off the captured
-                // context while this thread blocks on it.
+                // through GetResult.
                 new ScheduleMainRunner(
                     actionUIInteraction,
                     run.ScheduleItem,

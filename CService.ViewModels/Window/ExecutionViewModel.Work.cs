@@ -20,11 +20,11 @@ namespace CService.ViewModels.Window
         {
             var execItem = _executionItems[_currentItemIndex];
             var execAction = _actions[_currentActionIndex];
-            var errors = new List<KeyValuePair<ResultMessage, bool>>();
+            var messages = new List<KeyValuePair<ResultMessage, bool>>();
 
             void OnNewMessage(ResultMessage m)
             {
-                ResultMessagesHandler_NewMessage(execItem, execAction, errors, m);
+                ResultMessagesHandler_NewMessage(execItem, execAction, messages, m);
                 AddJournalRow(execItem, execAction, m.Message, Enum.Parse<LogJournalStatusEnum>(m.ResultMessageType.ToString()));
             }
 
@@ -58,9 +58,9 @@ namespace CService.ViewModels.Window
             }
 
             // Without stop-on-error the step's messages reach the item once the step has ended.
-            foreach (var error in errors)
+            foreach (var message in messages)
             {
-                execItem.HandleLogMessage(error.Key, error.Value);
+                execItem.HandleLogMessage(message.Key, message.Value);
             }
         }
 

@@ -300,7 +300,7 @@ namespace CService.ViewModels.Window
 
         private void ProgressMain_OnApplyReportProgress(int progress) => ProgressValue = progress;
 
-        private void ResultMessagesHandler_NewMessage(ExecutionProgramItemViewModel execItem, ProgramItemViewModelAction execAction, List<KeyValuePair<MessagesHandler.ResultMessage, bool>> errors, MessagesHandler.ResultMessage m)
+        private void ResultMessagesHandler_NewMessage(ExecutionProgramItemViewModel execItem, ProgramItemViewModelAction execAction, List<KeyValuePair<MessagesHandler.ResultMessage, bool>> messages, MessagesHandler.ResultMessage m)
         {
             // With stop-on-error the message goes to the item at once; otherwise it is collected
             // with its step kind for later.
@@ -310,7 +310,7 @@ namespace CService.ViewModels.Window
             }
             else
             {
-                errors.Add(new KeyValuePair<MessagesHandler.ResultMessage, bool>(m, execAction.IsDownload));
+                messages.Add(new KeyValuePair<MessagesHandler.ResultMessage, bool>(m, execAction.IsDownload));
             }
         }
 

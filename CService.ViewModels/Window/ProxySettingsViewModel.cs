@@ -15,8 +15,7 @@ namespace CService.ViewModels.Window
 
         public ProxySettingsViewModel(IMessageBox messageBoxService, IAutoRenewIni renewSettings, bool showSourceType, bool showSourceAddress)
         {
-            // The address provider always returns an empty string; the final true argument is
-            // passed as given.
+            // The title provider always returns an empty string, and the settings are always editable.
             _renewSettingsVm = new RenewSettingsInternetViewModel(messageBoxService, renewSettings, () => string.Empty, showSourceType, showSourceAddress, true);
         }
 

@@ -483,7 +483,7 @@ public class ScheduleEditViewModel : ViewModelExt<bool>
                     ViewModelLocalizer.GetValue("Global", "Warning"), 
                     MessageBoxIcon.Stop, 
                     _windowHandle, 
-                    new MessageBoxButton[1]);
+                    MessageBoxButton.Ok);
             });
         }
         else
@@ -528,11 +528,11 @@ public class ScheduleEditViewModel : ViewModelExt<bool>
     {
         // Edits go to a clone, and the original is replaced only when the dialog reports true, so
         // a cancelled dialog leaves the settings untouched.
-        var si = _scheduleItem.SettingsPrograms.SourceInfo.Clone();
-        if (await _windowManagerCService.ProxyEditWindow(_uIInteraction, _messageBoxService, si, false, false, this))
+        var sourceInfo = _scheduleItem.SettingsPrograms.SourceInfo.Clone();
+        if (await _windowManagerCService.ProxyEditWindow(_uIInteraction, _messageBoxService, sourceInfo, false, false, this))
         {
-            _scheduleItem.SettingsPrograms.SourceInfo = si;
-            SettingsPrograms.Source = new SourceViewModel(si);
+            _scheduleItem.SettingsPrograms.SourceInfo = sourceInfo;
+            SettingsPrograms.Source = new SourceViewModel(sourceInfo);
         }
     }
 
@@ -627,9 +627,9 @@ public class SelectProgramsViewModel : ViewModelExt<SelectProgramsDialogResult>
         if (selectedPrograms != null)
         {
             // Ids are matched case-insensitively; ids with no matching program are ignored.
-            foreach (var pma in Programs.Where(m => selectedPrograms.Any(p => string.Equals(p, m.ProgramItem.Id, StringComparison.OrdinalIgnoreCase))))
+            foreach (var program in Programs.Where(m => selectedPrograms.Any(p => string.Equals(p, m.ProgramItem.Id, StringComparison.OrdinalIgnoreCase))))
             {
-                pma.IsSelected = true;
+                program.IsSelected = true;
             }
         }
     }
