@@ -36,14 +36,14 @@ namespace CService.UI.WPF
             get; set;
         }
 
-        public async Task RunExecutionWindowAsync(UIInteractionClass _uiInteraction, ExecutionTask executionTask, ProgramItem[] executionItems, ILogJournalContainerDb logJournalContainer, bool autoClose = false, bool stopOnError = true, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
+        public async Task RunExecutionWindowAsync(UIInteractionClass uiInteraction, ExecutionTask executionTask, ProgramItem[] executionItems, ILogJournalContainerDb logJournalContainer, bool autoClose = false, bool stopOnError = true, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
         {
             // Dispatcher.CurrentDispatcher belongs to the calling thread. Call this from the UI
             // thread: on a thread without a running message loop, the queued work never runs and
             // the task never completes.
             await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
-                var winModel = new ExecutionViewModel(_uiInteraction, executionTask, executionItems, logJournalContainer, autoClose, stopOnError);
+                var winModel = new ExecutionViewModel(uiInteraction, executionTask, executionItems, logJournalContainer, autoClose, stopOnError);
                 var winView = new ExecutionWindow();
                 // This falls back to MainVm, so MainVm should be set before any dialog is opened
                 // without a parent.
@@ -54,7 +54,7 @@ namespace CService.UI.WPF
             });
         }
 
-        public async Task<bool> ScheduleEditWindow(UIInteractionClass _uiInteraction,
+        public async Task<bool> ScheduleEditWindow(UIInteractionClass uiInteraction,
             System.Collections.Generic.IEnumerable<ScheduleItem> scheduleList, ScheduleItem scheduleItem,
             System.Collections.Generic.IEnumerable<ProgramItem> programs,
             JournalSettings baseJournalsettings,
@@ -62,7 +62,7 @@ namespace CService.UI.WPF
         {
             return await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
-                var winModel = new ScheduleEditViewModel(_uiInteraction, scheduleList, scheduleItem, programs, baseJournalsettings, this, _messageBoxService);
+                var winModel = new ScheduleEditViewModel(uiInteraction, scheduleList, scheduleItem, programs, baseJournalsettings, this, _messageBoxService);
                 var winView = new ScheduleEditWindow();
                 var diag = new WpfDialogHelper<ScheduleEditViewModel>(winModel, winView, parentVm ?? MainVm);
                 // The returned flag is the dialog's DialogResult, read after the window has
@@ -71,18 +71,18 @@ namespace CService.UI.WPF
             });
         }
 
-        public async Task<SelectProgramsDialogResult> SelectProgramsWindow(UIInteractionClass _uiInteraction, System.Collections.Generic.IEnumerable<ProgramItem> programs, System.Collections.Generic.IEnumerable<string> selectedPrograms, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
+        public async Task<SelectProgramsDialogResult> SelectProgramsWindow(UIInteractionClass uiInteraction, System.Collections.Generic.IEnumerable<ProgramItem> programs, System.Collections.Generic.IEnumerable<string> selectedPrograms, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
         {
             return await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
-                var winModel = new SelectProgramsViewModel(_uiInteraction, programs, selectedPrograms);
+                var winModel = new SelectProgramsViewModel(uiInteraction, programs, selectedPrograms);
                 var winView = new SelectProgramsWindow();
                 var diag = new WpfDialogHelper<SelectProgramsViewModel>(winModel, winView, parentVm ?? MainVm);
                 return diag.ShowDialog().DialogResult;
             });
         }
 
-        public async Task<bool> ProxyEditWindow(UIInteractionClass _uiInteraction, IMessageBox messageBoxService, IAutoRenewIni renewIni, bool showSourceType, bool showSourceAddress, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
+        public async Task<bool> ProxyEditWindow(UIInteractionClass uiInteraction, IMessageBox messageBoxService, IAutoRenewIni renewIni, bool showSourceType, bool showSourceAddress, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
         {
             return await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
@@ -95,7 +95,7 @@ namespace CService.UI.WPF
             });
         }
 
-        public async Task<bool> SendJournalSettingsWindow(UIInteractionClass _uiInteraction, JournalSettings journalSettings, JournalSettings baseSettings, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
+        public async Task<bool> SendJournalSettingsWindow(UIInteractionClass uiInteraction, JournalSettings journalSettings, JournalSettings baseSettings, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
         {
             return await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
@@ -107,7 +107,7 @@ namespace CService.UI.WPF
             });
         }
 
-        public async Task<bool> DistrSettingsWindow(UIInteractionClass _uiInteraction, DistrSettings distrSettings, bool showIsIndividualSelector, bool showModeSelector, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
+        public async Task<bool> DistrSettingsWindow(UIInteractionClass uiInteraction, DistrSettings distrSettings, bool showIsIndividualSelector, bool showModeSelector, Ralvenor.UI.Common.ViewModels.ViewModelExt parentVm = null)
         {
             return await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {

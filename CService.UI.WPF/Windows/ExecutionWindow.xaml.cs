@@ -55,21 +55,21 @@ namespace CService.UI.WPF.Windows
         /// </summary>
         private void ImageShowTooltip(object sender, MouseButtonEventArgs e)
         {
-            var btn = sender as Image;
+            var image = sender as Image;
 
-            if (btn is null)
+            if (image is null)
             {
                 return;
             }
 
-            if (btn.ToolTip is not System.Windows.Controls.ToolTip toolTip)
+            if (image.ToolTip is not System.Windows.Controls.ToolTip toolTip)
             {
                 return;
             }
 
             if (toolTip.PlacementTarget is null)
             {
-                toolTip.PlacementTarget = btn;
+                toolTip.PlacementTarget = image;
             }
 
             toolTip.IsOpen = true;
@@ -79,14 +79,14 @@ namespace CService.UI.WPF.Windows
         /// </summary>
         private void HideTooltip(object sender, MouseEventArgs e)
         {
-            var btn = sender as Image;
+            var image = sender as Image;
 
-            if (btn is null)
+            if (image is null)
             {
                 return;
             }
 
-            if (btn.ToolTip is not System.Windows.Controls.ToolTip toolTip)
+            if (image.ToolTip is not System.Windows.Controls.ToolTip toolTip)
             {
                 return;
             }

@@ -17,20 +17,20 @@ namespace CService.UI.WPF.Windows
             // up the implicit style keyed on Window.
             Style = (Style)FindResource(typeof(Window));
 
-            Loaded += ScheduleEditWindow_Loaded;
+            Loaded += SelectProgramsWindow_Loaded;
         }
 
         /// <summary>
         /// The handle only exists once the window is loaded, so the view model receives it here
         /// rather than in the constructor.
         /// </summary>
-        private void ScheduleEditWindow_Loaded(object sender, RoutedEventArgs e)
+        private void SelectProgramsWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            SelectProgramsViewModel s = DataContext as SelectProgramsViewModel;
+            SelectProgramsViewModel vm = DataContext as SelectProgramsViewModel;
 
-            if (s != null)
+            if (vm != null)
             {
-                s.SetWindowHandle(new WindowInteropHelper(this).Handle);
+                vm.SetWindowHandle(new WindowInteropHelper(this).Handle);
             }
         }
     }

@@ -11,19 +11,19 @@ namespace CService.UI.WPF.Views.Tabs
     public partial class JournalView : UserControl
     {
         /// <summary>
-        /// The handler is attached to Loaded, not Initialized, so it runs each time the view enters
+        /// The handler is attached to Loaded, so it runs each time the view enters
         /// the visual tree.
         /// </summary>
         public JournalView()
         {
             InitializeComponent();
-            Loaded += JournalView_Initialized;
+            Loaded += JournalView_Loaded;
         }
 
         /// <summary>
         /// Nothing has to be prepared on load: the view model reads and refreshes the entries itself.
         /// </summary>
-        private void JournalView_Initialized(object sender, RoutedEventArgs e) { }
+        private void JournalView_Loaded(object sender, RoutedEventArgs e) { }
 
         private void DataGridCell_MouseDoubleClick(object sender, MouseButtonEventArgs e) { }
     }
