@@ -52,7 +52,7 @@ namespace CService.Service
                var scheduleListReader = new ScheduleListReaderDb(CServiceCommonInfo.DatabaseDataSource);
                _scheduleList = new ScheduleListChangeDetectable(
                     new ScheduleListWriterDb(CServiceCommonInfo.DatabaseDataSource), 
-                    new ScheduleListReaderDb(CServiceCommonInfo.DatabaseDataSource), 
+                    scheduleListReader, 
                     _databaseChangeDetector!);
                // The list is filled once before the timers exist, so the first tick already sees
                // the saved schedules.
@@ -79,8 +79,8 @@ namespace CService.Service
 
           public async Task Stop()
           {
-               // Timers are disposed before the change detector so no tick fires against a
-               // disposed detector.
+               // The schedule timer is disposed before the change detector so no tick fires
+               // against a disposed detector.
                _timer?.Dispose();
                _databaseChangeDetector?.Dispose();
                _registCheckTimer?.Dispose();

@@ -53,7 +53,7 @@ internal class Program
         {
             var logger = LogManager.Setup().LoadConfigurationFromFile().GetCurrentClassLogger();
             // Registers the code-page provider so that Encoding.GetEncoding(1251) further down can
-            // resolve on .NET 7, which otherwise only ships the Unicode and ASCII encodings.
+            // resolve on .NET, which otherwise only ships the Unicode and ASCII encodings.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Localizer.Instance.AddAssemblies(
             Assembly.Load("CService.ViewModels"),
@@ -169,8 +169,8 @@ internal class Program
             // proceeds.
             priledorToolsWrapper.SplashShowAsync(CommonInfo.RalvenorCServiceDisplayNameByLang, 5000);
             var uiInteraction = new UIInteractionClass(new ProgressInteractionAuto(), new UserQuestionsHandlerWpf());
-            var service = new MessageBoxService(uiInteraction) as IMessageBox;
-            var windowManager = new WindowManagerCServiceWpf(service, priledorToolsWrapper);
+            IMessageBox messageBoxService = new MessageBoxService(uiInteraction);
+            var windowManager = new WindowManagerCServiceWpf(messageBoxService, priledorToolsWrapper);
             var fakeWindowManagerDaoTools = new FakeWindowManagerRalvenorTools();
             priledorToolsWrapper.SplashProgressSync(10);
             using var serviceStatusMonitor = new ServiceStatusMonitor(settings.ServiceStatusCheckIntervalInSeconds);
@@ -185,7 +185,7 @@ internal class Program
             using var databaseChangeDetector = new DatabaseChangeDetector(CServiceCommonInfo.DatabaseDataSource);
             using var reconnectHandler = new ReconnectHandler(lockManager, databaseChangeDetector, serviceStatusMonitor);
             logger.Info("HwndMessagesHandler initialized");
-            var viewModel = new MainViewModel(settings, uiInteraction, windowManager, fakeWindowManagerDaoTools, service, scheduleList,
+            var viewModel = new MainViewModel(settings, uiInteraction, windowManager, fakeWindowManagerDaoTools, messageBoxService, scheduleList,
                 serviceStatusMonitor, logJournalContainer, new HelpService(), priledorToolsWrapper, lockManager);
             // The timer is disposed when the main window's dialog returns, so scheduled runs stop
             // once the window closes and before the licence client is closed.
