@@ -1,7 +1,7 @@
 // Stand-in for the maker's helper library (RalvenorSetup.Model.Shared.Helpers): paths and files,
 // processes, version numbers, mail and the language choice do the real work; the Windows-only
-// helpers (services, registry autostart, shell links) keep their state in small files in the
-// program folder, since this machine has no Windows.
+// helpers (services, registry autostart) keep their state in small files in the program folder,
+// since this machine has no Windows.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Mail;

@@ -1,7 +1,8 @@
 // Stand-ins for the maker's Windows host pieces: the tools wrapper (splash, about box, news,
 // support request, auto-renew check), the installer's shortcut and service setup, the shell-link
-// API and the event log. This machine has no Windows: each one logs what it was asked, and
-// shortcuts are small text files holding their target.
+// API and the event log. This machine has no Windows: each one logs what it was asked, except
+// that shortcuts are small text files holding their target and the service is set up through
+// WinServiceHelper.
 using RalvenorSetup.Model.Shared;
 using RalvenorSetup.Model.Shared.Enums;
 using RalvenorSetup.Model.Shared.Helpers;

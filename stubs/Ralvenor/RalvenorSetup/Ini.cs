@@ -71,23 +71,23 @@ namespace RalvenorSetup.Model.Shared.Ini
     /// <summary>setup.ini of an installed program (section [Setup]); an empty directory gives an in-memory one.</summary>
     public class SetupIni : IniFile
     {
-        private const string S = "Setup";
+        private const string SectionName = "Setup";
 
         public SetupIni(string directory) : base(string.IsNullOrEmpty(directory) ? string.Empty : Path.Combine(directory, "setup.ini")) { }
 
-        public string ProgramId { get => GetValue(S, nameof(ProgramId)); set => SetValue(S, nameof(ProgramId), value); }
-        public string Version { get => GetValue(S, nameof(Version)); set => SetValue(S, nameof(Version), value); }
-        public string Tmpl { get => GetValue(S, nameof(Tmpl)); set => SetValue(S, nameof(Tmpl), value); }
-        public string ProgramName { get => GetValue(S, nameof(ProgramName)); set => SetValue(S, nameof(ProgramName), value); }
-        public string ProgramNameEng { get => GetValue(S, nameof(ProgramNameEng)); set => SetValue(S, nameof(ProgramNameEng), value); }
-        public string MainFile { get => GetValue(S, nameof(MainFile)); set => SetValue(S, nameof(MainFile), value); }
-        public string MainFile64 => GetValue(S, nameof(MainFile64));
+        public string ProgramId { get => GetValue(SectionName, nameof(ProgramId)); set => SetValue(SectionName, nameof(ProgramId), value); }
+        public string Version { get => GetValue(SectionName, nameof(Version)); set => SetValue(SectionName, nameof(Version), value); }
+        public string Tmpl { get => GetValue(SectionName, nameof(Tmpl)); set => SetValue(SectionName, nameof(Tmpl), value); }
+        public string ProgramName { get => GetValue(SectionName, nameof(ProgramName)); set => SetValue(SectionName, nameof(ProgramName), value); }
+        public string ProgramNameEng { get => GetValue(SectionName, nameof(ProgramNameEng)); set => SetValue(SectionName, nameof(ProgramNameEng), value); }
+        public string MainFile { get => GetValue(SectionName, nameof(MainFile)); set => SetValue(SectionName, nameof(MainFile), value); }
+        public string MainFile64 => GetValue(SectionName, nameof(MainFile64));
         public string MainFileByPlatform => Environment.Is64BitProcess && !string.IsNullOrEmpty(MainFile64) ? MainFile64 : MainFile;
-        public string ServiceName => GetValue(S, nameof(ServiceName));
-        public string ServiceDisplayName => GetValue(S, nameof(ServiceDisplayName));
-        public string ServiceStartupFileNamebyPlatform => GetValue(S, "ServiceStartupFileName");
-        public string ServiceStartupParams => GetValue(S, nameof(ServiceStartupParams));
-        public string ServiceKeyFiles => GetValue(S, nameof(ServiceKeyFiles));
+        public string ServiceName => GetValue(SectionName, nameof(ServiceName));
+        public string ServiceDisplayName => GetValue(SectionName, nameof(ServiceDisplayName));
+        public string ServiceStartupFileNamebyPlatform => GetValue(SectionName, "ServiceStartupFileName");
+        public string ServiceStartupParams => GetValue(SectionName, nameof(ServiceStartupParams));
+        public string ServiceKeyFiles => GetValue(SectionName, nameof(ServiceKeyFiles));
     }
 
     /// <summary>The installer's choices (InstCfg.ini), one section per product.</summary>
